@@ -7,6 +7,7 @@ using System.Data;
 using System.IO;
 
 using Modbus.Device;
+using ConsoleGetPLCData.CS;
 
 namespace ConsoleGetPLCData
 {

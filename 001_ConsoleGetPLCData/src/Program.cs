@@ -33,7 +33,7 @@ namespace ConsoleGetPLCData
             public static string strDataPath_JlData = strDataPath + "JlData\\";
             public static string strDataPath_ScData = strDataPath + "ScData\\";
             public static string strDataPath_DataTime = strDataPath + "DateTime\\";
-            public static string strDataPath_Log = strDataPath + "Log\\";
+            public static string strDataPath_Log = strDataPath + "log\\";
             /// <summary>
             /// The date is fixed when the class loads, so every message for the life of the process
             /// goes to the file named after the start day.

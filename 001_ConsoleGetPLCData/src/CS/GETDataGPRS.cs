@@ -12,15 +12,6 @@ using System.IO;
 
 namespace ConsoleGetPLCData.CS
 {
-    #region Delegates
-
-    /**
-    * TCP服务器和连接到服务器的客户端通信时所使用的处理方法事件定义
-    **/
-    public delegate void NetEvent(object sender, NetEventArgs e);
-
-    #endregion
-
     #region GETDataGPRS通讯类
     /**
     * TCP通讯类
