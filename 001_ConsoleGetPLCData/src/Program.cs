@@ -372,7 +372,7 @@ namespace ConsoleGetPLCData
                 {
                     int ZCRows = dtZhanGPRS.Rows.Count;
                     GetPLCDataThread = new Thread[ZCRows];
-                    GETDataGPRS[] gdt = new GETDataGPRS[ZCRows];
+                    GetDataThread[] gdt = new GetDataThread[ZCRows];
                     for (int i = 0; i < ZCRows; i++)
                     {
                         string ZCID = dtZhanGPRS.Rows[i]["ORG_ID"].ToString();
@@ -389,8 +389,8 @@ namespace ConsoleGetPLCData
                                 st.MeterTYPE = dtZhanGPRS.Rows[i]["DEVICETYPE"].ToString();
                                 st.readDiffTime = Convert.ToInt32(dtZhanGPRS.Rows[i]["READTIMESPAN"].ToString());
 
-                                gdt[i] = new GETDataGPRS(st);
-                                this.GetPLCDataThread[i] = new Thread(gdt[i].GetDataStart);
+                                gdt[i] = new GetDataThread(st);
+                                this.GetPLCDataThread[i] = new Thread(gdt[i].GetPLCData);
 
                                 this.GetPLCDataThread[i].Start();
                                 ThreadDictionary.Add(st.ZCID, GetPLCDataThread[i]);

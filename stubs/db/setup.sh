@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the Oracle servers: starts PostgreSQL on this machine when it is not running, makes
 # each Oracle user a role (with the password the code's connection strings carry) and a schema of
-# that name in its database, and loads the schemas that ship with the code. Run as root; safe to run
-# again (each schema is made anew, so its rows start over).
+# that name in its database, and loads the schemas that ship with the code and the sample data here.
+# Run as root; safe to run again (each schema is made anew, so its rows start over).
 set -euo pipefail
 top=$(cd "$(dirname "$0")/../.." && pwd)
 port=${PGPORT:-5432}
@@ -36,8 +36,8 @@ SQL
   { echo "set role \"$role\"; set search_path to \"$role\";"; cat "$@"; } | psql_as_postgres -d "$db"
 }
 
-load orcl cxc "$top/002_GetDataPLC/sql/jlxt.sql"
-load TRQSCADA dtjk "$top/002_GetDataPLC/sql/dtjk.sql"
+load orcl cxc "$top/002_GetDataPLC/sql/jlxt.sql" "$top/stubs/db/sample_jlxt.sql"
+load TRQSCADA dtjk "$top/002_GetDataPLC/sql/dtjk.sql" "$top/stubs/db/sample_dtjk.sql"
 load METERDB jlxt "$top/003_OraDataBase/sql/meterdb.sql"
 load orcl cwbase10_9999 "$top/003_OraDataBase/sql/cwbase.sql"
 echo "PostgreSQL ready on port $port: orcl (cxc, cwbase10_9999), TRQSCADA (dtjk), METERDB (jlxt)"
