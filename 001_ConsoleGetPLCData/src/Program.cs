@@ -270,7 +270,7 @@ namespace ConsoleGetPLCData
                                 DataRow[] drTemp = dsJLDataRealTime.Tables[ZCID].Select("jld_id='" + JLD_ID + "'");
                                 drTemp[0]["readparflag"] = "1";
                                 blWriteParXMLFlag = true;
-                                string strTemp = "update RV2_BASEINFO set readparflag='' where xh='" + dr["ID"].ToString().Replace("'", "''") + "'";
+                                string strTemp = "update RV2_BASEINFO set readparflag='' where xh='" + dr["XH"].ToString().Replace("'", "''") + "'";
                                 GetData_PLC.OracleLink.ExecuteNonQuery(strTemp, "JLXT", strErr);
                             }
                         }
@@ -305,7 +305,7 @@ namespace ConsoleGetPLCData
                         {
                             foreach (DataRow dr in dtTBFlag.Rows)
                             {
-                                string ZCID = dr["ID"].ToString();
+                                string ZCID = dr["ORG_ID"].ToString();
                                 // Rows[0] always exists here, because InitialTalbe adds exactly
                                 // one row to each station's time table.
                                 dsZhanDateTime.Tables[ZCID].Rows[0]["TongBuFlag"] = "同步";
@@ -452,7 +452,7 @@ namespace ConsoleGetPLCData
             {
                 // Splitting in InitialTalbe creates suffixed IDs such as "X_1" only in dtTempZhan,
                 // not in dtZhan.
-                DataRow[] drTemp = dtZhan.Select("ID='" + ZCID +"'");
+                DataRow[] drTemp = dtZhan.Select("ORG_ID='" + ZCID +"'");
               
 
                 if (dsJLDataRealTime.Tables[ZCID].Rows.Count > 0)
@@ -461,12 +461,12 @@ namespace ConsoleGetPLCData
                     {
                         stStation st = default(stStation);
 
-                        st.ZCID = drTemp[0]["ID"].ToString();
-                        st.ZCName = drTemp[0]["ZCMC"].ToString();
+                        st.ZCID = drTemp[0]["ORG_ID"].ToString();
+                        st.ZCName = drTemp[0]["ORG_NAME"].ToString();
                         st.ip = drTemp[0]["IP"].ToString();
                         st.port = Convert.ToInt32(drTemp[0]["PORT"].ToString());
                         st.NetTYPE = drTemp[0]["NETTYPE"].ToString();
-                        st.MeterTYPE = drTemp[0]["SBTYPE"].ToString();
+                        st.MeterTYPE = drTemp[0]["DEVICETYPE"].ToString();
                         st.readDiffTime = Convert.ToInt32(drTemp[0]["READTIMESPAN"].ToString());
                         GetDataThread gdt = new GetDataThread(st);
                         Thread PLCDataThread = new Thread(gdt.GetPLCData);
@@ -839,7 +839,7 @@ namespace ConsoleGetPLCData
             {
                 dsJLDataRealTime.Tables[ZCID].Clear();
                 dsPparameter.Tables[ZCID].Clear();
-                string path = "D:\\GetPLCData\\Data\\Config\\";
+                string path = strConfigPath;
              
                 DataSet dsTemp_dsJLDataRealTime = new DataSet();
                 dsTemp_dsJLDataRealTime.ReadXml(path + "dsJlDataRealTime.xml");
@@ -852,7 +852,7 @@ namespace ConsoleGetPLCData
                     drTemp["ID"] = dr["ID"];
                     drTemp["JLD_NAME"] = dr["Jld_name"];
                     drTemp["JLD_ID"] = dr["JLD_ID"];
-                    drTemp["MeterTYPE"] = dr["FLOWMETER_TYPE"];
+                    drTemp["MeterTYPE"] = dr["MeterTYPE"];
                     drTemp["STATION_ID"] = dr["STATION_ID"];
                     drTemp["STATION_NAME"] = dr["STATION_NAME"];
                     drTemp["readparflag"] = dr["readparflag"];
@@ -860,15 +860,14 @@ namespace ConsoleGetPLCData
                     dsJLDataRealTime.Tables[ZCID].Rows.Add(drTemp);
 
                     DataRow drTemp1 = dsPparameter.Tables[ZCID].NewRow();
+                    // The point's parameter row, saved with the same ID.
+                    DataRow drPar = dsTemp_dsPparameter.Tables[ZCID].Select("ID='" + dr["ID"].ToString().Replace("'", "''") + "'")[0];
                     drTemp1["ID"] = dr["ID"];
                     drTemp1["JLD_ID"] = dr["JLD_ID"];
-                    // Reads columns such as FLOWMETER_TYPE, ZCID and CLFW from the saved realtime
-                    // rows.
-                    drTemp1["Station_ID"] = dr["ZCID"];
+                    drTemp1["Station_ID"] = drPar["Station_ID"];
                     drTemp1["JLD_NAME"] = dr["Jld_name"];
-                    drTemp1["CLFW"] = dr["CLFW"];
-                    drTemp1["CLXX"] = dr["CLXX"];
-                    drTemp1["CLSX"] = dr["CLSX"];
+                    drTemp1["CLXX"] = drPar["CLXX"];
+                    drTemp1["CLSX"] = drPar["CLSX"];
                     dsPparameter.Tables[ZCID].Rows.Add(drTemp1);
                 }
                 return null;

@@ -4,7 +4,7 @@
 -- 127.0.0.1; the device stand-ins for them are started as README.md shows.
 insert into sys_organise (org_id, org_name, parent_org_id, state, plc, ip, port, nettype, devicetype, readtimespan, tbtime) values
     ('D1', '一号作业区', '', '启用', '0', '', '', '', '', '', ''),
-    ('E1', '以太网站', 'D1', '启用', '1', '127.0.0.1', '5020', '0', '0', '1000', ''),
+    ('E1', '以太网站', 'D1', '启用', '1', '127.0.0.1', '5020', '0', '0', '500', ''),
     ('G0', 'GPRS站', 'D1', '启用', '1', '127.0.0.1', '6000', '1', '0', '1000', ''),
     ('G5', '外置站', 'D1', '启用', '1', '127.0.0.1', '6005', '1', '5', '1000', '');
 

@@ -105,5 +105,52 @@ namespace ConsoleGetPLCData.Tests
             Assert.Equal("2", ((DataRow)Assert.Single(run.Table(@"Data\RealTime\ScData\ZHANSC.xml").Rows))["SCID"]);
             Assert.Equal("3", ((DataRow)Assert.Single(run.Table(@"Data\RealTime\ScData\ZDYSC.xml").Rows))["SCID"]);
         }
+
+        private static string Jlxt(string sql)
+        {
+            return GetData_PLC.OracleLink.ExecuteDataTable(sql, "JLXT", "").Rows[0][0].ToString();
+        }
+
+        [Fact]
+        public void ParameterReReadIsDoneOnRequestAndTheFlagCleared()
+        {
+            string before = run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0]["ReadTime"].ToString();
+            System.Threading.Thread.Sleep(1000);
+            GetData_PLC.OracleLink.ExecuteNonQuery("update RV2_BASEINFO set READPARFLAG = '1' where ID = '2'", "JLXT", "");
+
+            Assert.True(CollectorRun.WaitFor(() => Jlxt("select READPARFLAG from RV2_BASEINFO where ID = '2'") == "", 15));
+            Assert.True(CollectorRun.WaitFor(() => string.CompareOrdinal(run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0]["ReadTime"].ToString(), before) > 0, 15));
+            DataRow par = run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0];
+            Assert.Equal(new object[] { "91.5", "100", "0.6" }, new[] { par["CH4"], par["GJ"], par["Gr"] });
+        }
+
+        [Fact]
+        public void ClockSyncWritesTheServerTimeIntoThePlcOnRequest()
+        {
+            GetData_PLC.OracleLink.ExecuteNonQuery("update SYS_ORGANISE set TBTIME = '1' where ORG_ID = 'E1'", "JLXT", "");
+
+            Assert.True(CollectorRun.WaitFor(() => run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuFlag"].ToString() == "成功", 20));
+            Assert.Equal("", Jlxt("select TBTIME from SYS_ORGANISE where ORG_ID = 'E1'"));
+            string[] writes = run.DeviceOutput().Where(line => line.StartsWith("PLC write")).ToArray();
+            Assert.Contains("PLC write 380 = " + Convert.ToInt32(DateTime.Now.Year.ToString(), 16), writes);
+            Assert.Contains("PLC write 384 = 1", writes);
+            Assert.Contains("PLC write 386 = 1", writes);
+            Assert.NotEqual("", run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuTime"].ToString());
+        }
+
+        [Fact]
+        public void StationRestartReloadsItsTablesAndStartsANewCollector()
+        {
+            string requested = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            GetData_PLC.OracleLink.ExecuteNonQuery("update control set THREADRESTARTFLAG = '1', THREAD_ZCID = 'E1' where ID = 1", "DTJK", "");
+
+            Assert.True(CollectorRun.WaitFor(() => GetData_PLC.OracleLink.ExecuteDataTable("select THREADRESTARTFLAG from control where ID = 1", "DTJK", "").Rows[0][0].ToString() == "0", 15));
+            string log = System.IO.Directory.GetFiles(run.File(@"Data\RealTime\log"), "*_log.txt")[0];
+            Assert.True(CollectorRun.WaitFor(() => System.IO.File.ReadAllText(log).Contains("重启以太网站采集成功"), 10));
+            Assert.True(CollectorRun.WaitFor(() => string.CompareOrdinal(run.Row("E1", "2")["RTIME"], requested) > 0, 15));
+            Dictionary<string, string> restarted = run.Row("E1", "2");
+            Assert.Equal(new[] { "E1差压计量点", "差压", "800.5", "1" }, new[] { restarted["JLD_NAME"], restarted["MeterTYPE"], restarted["SSL"], restarted["LinkStatu"] });
+            Assert.Equal(2, ((System.Collections.ArrayList)run.Station("E1")["rows"]).Count);
+        }
     }
 }
