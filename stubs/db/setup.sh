@@ -38,6 +38,6 @@ SQL
 
 load orcl cxc "$top/002_GetDataPLC/sql/jlxt.sql" "$top/stubs/db/sample_jlxt.sql"
 load TRQSCADA dtjk "$top/002_GetDataPLC/sql/dtjk.sql" "$top/stubs/db/sample_dtjk.sql"
-load METERDB jlxt "$top/003_OraDataBase/sql/meterdb.sql"
-load orcl cwbase10_9999 "$top/003_OraDataBase/sql/cwbase.sql"
+load METERDB jlxt "$top/003_OraDataBase/sql/meterdb.sql" "$top/stubs/db/sample_meterdb.sql"
+load orcl cwbase10_9999 "$top/003_OraDataBase/sql/cwbase.sql" "$top/stubs/db/sample_cwbase.sql"
 echo "PostgreSQL ready on port $port: orcl (cxc, cwbase10_9999), TRQSCADA (dtjk), METERDB (jlxt)"

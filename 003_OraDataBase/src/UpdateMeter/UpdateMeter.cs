@@ -635,6 +635,7 @@ namespace UpdateMeter
             // last run got past all the writes above.
             dt.WriteXml(path + "updateFlag.xml", XmlWriteMode.WriteSchema);
             Console.WriteLine("更新" + updateNum + "条记录||||插入" + insertNum + "条记录错误" + insertErrorNum + "条记录");
+            T = false;
         }
 
         /// <summary>
