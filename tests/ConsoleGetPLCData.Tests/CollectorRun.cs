@@ -26,7 +26,7 @@ namespace ConsoleGetPLCData.Tests
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "collector-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> processes = new List<Process>();
-        private readonly List<string> deviceOutput = new List<string>();
+        private readonly List<string> output = new List<string>();
 
         public CollectorRun()
         {
@@ -36,20 +36,31 @@ namespace ConsoleGetPLCData.Tests
             OracleLink.ExecuteNonQuery("insert into RV2_BASEINFO (ID, XH, JLD_ID, JLD_NAME, STATION_NAME, DEVICE_ID, PLC, FLOWMETER_TYPE, AZDD, READPARFLAG) "
                 + "values ('T4a', 'XT4a', '0', '双址一号', 'T4', '0', '1', '差压', '', ''), ('T4b', 'XT4b', '1', '双址二号', 'T4', '1', '1', '差压', '', '')", "JLXT", "");
             Directory.CreateDirectory(Dir);
-            Start("Device.exe", "plc 5020 " + PlcRegisters, true);
-            Start("Device.exe", "dtu 127.0.0.1:6000 " + G0Registers, true);
-            Start("Device.exe", "dtu 127.0.0.1:6005 " + G5Registers, true);
-            Start("ConsoleGetPLCData.exe", "", false);
+            Start("Device.exe", "plc 5020 " + PlcRegisters);
+            Start("Device.exe", "dtu 127.0.0.1:6000 " + G0Registers);
+            Start("Device.exe", "dtu 127.0.0.1:6005 " + G5Registers);
+            Start("ConsoleGetPLCData.exe", "");
             WaitFor(() => Table(@"Data\RealTime\ScData.xml").Select("SCID='1' and SsOutTotal='120.5'").Length == 1
                 && Row("G0", "4")["SSL"] == "400.5" && Row("G5", "6")["SSL"] == "80.5"
                 && Row("E1", "2")["SSGKLL"] != "", 90);
         }
 
-        private void Start(string exe, string arguments, bool keepOutput)
+        private void Start(string exe, string arguments)
+        {
+            Process process = Process.Start(Mono(exe, arguments, Dir));
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            processes.Add(process);
+        }
+
+        /// <summary>Runs one of the built programs under Mono as README.md says, with its standard streams redirected.</summary>
+        public static ProcessStartInfo Mono(string exe, string arguments, string workingDirectory)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + arguments)
             {
-                WorkingDirectory = Dir,
+                WorkingDirectory = workingDirectory,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -57,12 +68,7 @@ namespace ConsoleGetPLCData.Tests
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["LANG"] = "zh_CN.UTF-8";
-            Process process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { if (keepOutput && e.Data != null) lock (deviceOutput) deviceOutput.Add(e.Data); };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            processes.Add(process);
+            return info;
         }
 
         /// <summary>Polls the condition, which may throw while files are still being written, until it holds.</summary>
@@ -84,10 +90,11 @@ namespace ConsoleGetPLCData.Tests
             return false;
         }
 
-        public string[] DeviceOutput()
+        /// <summary>What the devices and the collector printed so far.</summary>
+        public string[] Output()
         {
-            lock (deviceOutput)
-                return deviceOutput.ToArray();
+            lock (output)
+                return output.ToArray();
         }
 
         public string File(string relative)

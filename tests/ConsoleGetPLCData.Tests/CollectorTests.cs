@@ -127,15 +127,16 @@ namespace ConsoleGetPLCData.Tests
         [Fact]
         public void ClockSyncWritesTheServerTimeIntoThePlcOnRequest()
         {
+            DateTime requested = DateTime.Now.AddSeconds(-1);
             GetData_PLC.OracleLink.ExecuteNonQuery("update SYS_ORGANISE set TBTIME = '1' where ORG_ID = 'E1'", "JLXT", "");
 
-            Assert.True(CollectorRun.WaitFor(() => run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuFlag"].ToString() == "成功", 20));
-            Assert.Equal("", Jlxt("select TBTIME from SYS_ORGANISE where ORG_ID = 'E1'"));
-            string[] writes = run.DeviceOutput().Where(line => line.StartsWith("PLC write")).ToArray();
+            Assert.True(CollectorRun.WaitFor(() => Jlxt("select TBTIME from SYS_ORGANISE where ORG_ID = 'E1'") == "", 15));
+            Assert.True(CollectorRun.WaitFor(() => DateTime.Parse(run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuTime"].ToString()) > requested, 20));
+            Assert.Equal("成功", run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuFlag"]);
+            string[] writes = run.Output().Where(line => line.StartsWith("PLC write")).ToArray();
             Assert.Contains("PLC write 380 = " + Convert.ToInt32(DateTime.Now.Year.ToString(), 16), writes);
             Assert.Contains("PLC write 384 = 1", writes);
             Assert.Contains("PLC write 386 = 1", writes);
-            Assert.NotEqual("", run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuTime"].ToString());
         }
 
         [Fact]
@@ -145,8 +146,7 @@ namespace ConsoleGetPLCData.Tests
             GetData_PLC.OracleLink.ExecuteNonQuery("update control set THREADRESTARTFLAG = '1', THREAD_ZCID = 'E1' where ID = 1", "DTJK", "");
 
             Assert.True(CollectorRun.WaitFor(() => GetData_PLC.OracleLink.ExecuteDataTable("select THREADRESTARTFLAG from control where ID = 1", "DTJK", "").Rows[0][0].ToString() == "0", 15));
-            string log = System.IO.Directory.GetFiles(run.File(@"Data\RealTime\log"), "*_log.txt")[0];
-            Assert.True(CollectorRun.WaitFor(() => System.IO.File.ReadAllText(log).Contains("重启以太网站采集成功"), 10));
+            Assert.True(CollectorRun.WaitFor(() => run.Output().Contains("重启以太网站采集成功"), 10));
             Assert.True(CollectorRun.WaitFor(() => string.CompareOrdinal(run.Row("E1", "2")["RTIME"], requested) > 0, 15));
             Dictionary<string, string> restarted = run.Row("E1", "2");
             Assert.Equal(new[] { "E1差压计量点", "差压", "800.5", "1" }, new[] { restarted["JLD_NAME"], restarted["MeterTYPE"], restarted["SSL"], restarted["LinkStatu"] });

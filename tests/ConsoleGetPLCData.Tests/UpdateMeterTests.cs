@@ -27,20 +27,12 @@ namespace ConsoleGetPLCData.Tests
             AddRegisterRow("G-1003", "1202", "TX-1003", "ZS-1003");
             string dir = Path.Combine(Path.GetTempPath(), "updatemeter-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "Data", "UpdateMeter"));
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateMeter.exe") + "\"")
-            {
-                WorkingDirectory = dir,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["LANG"] = "zh_CN.UTF-8";
             StringBuilder output = new StringBuilder();
-            using (Process process = Process.Start(info))
+            using (Process process = Process.Start(CollectorRun.Mono("UpdateMeter.exe", "", dir)))
             {
                 process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
                 process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.StandardInput.Close();
                 bool ended = process.WaitForExit(60000);
                 if (!ended)
