@@ -105,9 +105,7 @@ namespace ConsoleGetPLCData.Tests
         /// <summary>The first table of an XML file the collector wrote with its schema.</summary>
         public DataTable Table(string relative)
         {
-            DataSet ds = new DataSet();
-            ds.ReadXml(File(relative), XmlReadMode.ReadSchema);
-            return ds.Tables[0];
+            return Set(relative).Tables[0];
         }
 
         public DataSet Set(string relative)
