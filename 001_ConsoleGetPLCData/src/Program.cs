@@ -22,6 +22,7 @@ namespace ConsoleGetPLCData
             public static DataTable dtZhan = new DataTable();
             public static DataTable dtZhanNet = new DataTable();
             public static DataTable dtZhanGPRS = new DataTable();
+            public static DataTable dtTempZhan = new DataTable();
             /// <summary>
             /// All folders hang off the working directory, so the service must be started from the
             /// folder that is meant to hold the Data tree.
@@ -265,9 +266,11 @@ namespace ConsoleGetPLCData
                                 string ZCID = dr["STATION_NAME"].ToString();
                                 string JLD_ID = dr["JLD_ID"].ToString();
                                 // The STATION_NAME column of this query is used as a table name in
-                                // dsJLDataRealTime. If no table or row matches, the exception ends
-                                // the rest of this pass's database work.
-                                DataRow[] drTemp = dsJLDataRealTime.Tables[ZCID].Select("jld_id='" + JLD_ID + "'");
+                                // dsJLDataRealTime; a station on several addresses has none, and its
+                                // point is in the part ID_<DEVICE_ID>, as InitialTalbe splits it. If
+                                // no table or row matches, the exception ends the rest of this
+                                // pass's database work.
+                                DataRow[] drTemp = (dsJLDataRealTime.Tables[ZCID] ?? dsJLDataRealTime.Tables[ZCID + "_" + dr["DEVICE_ID"]]).Select("jld_id='" + JLD_ID + "'");
                                 drTemp[0]["readparflag"] = "1";
                                 blWriteParXMLFlag = true;
                                 string strTemp = "update RV2_BASEINFO set readparflag='' where xh='" + dr["XH"].ToString().Replace("'", "''") + "'";
@@ -307,8 +310,11 @@ namespace ConsoleGetPLCData
                             {
                                 string ZCID = dr["ORG_ID"].ToString();
                                 // Rows[0] always exists here, because InitialTalbe adds exactly
-                                // one row to each station's time table.
-                                dsZhanDateTime.Tables[ZCID].Rows[0]["TongBuFlag"] = "同步";
+                                // one row to each station's time table; a station on several
+                                // addresses has one per part, ID_0, ID_1…
+                                string[] strIp = dr["IP"].ToString().Split(',');
+                                for (int j = 0; j < strIp.Length; j++)
+                                    dsZhanDateTime.Tables[strIp.Length > 1 ? ZCID + "_" + j : ZCID].Rows[0]["TongBuFlag"] = "同步";
                                 string StrTbSQL = "update 集输站场 set TBTime='' where ID='" + ZCID.Replace("'", "''") + "'";
                                 GetData_PLC.OracleLink.ExecuteNonQuery(StrTbSQL, "JLXT", strErr);
                             }
@@ -450,9 +456,8 @@ namespace ConsoleGetPLCData
             //根据ID
             private void GetPLCDataStart(string ZCID)
             {
-                // Splitting in InitialTalbe creates suffixed IDs such as "X_1" only in dtTempZhan,
-                // not in dtZhan.
-                DataRow[] drTemp = dtZhan.Select("ORG_ID='" + ZCID +"'");
+                // dtTempZhan holds the split IDs such as "X_1" that the collectors run under.
+                DataRow[] drTemp = dtTempZhan.Select("ORG_ID='" + ZCID +"'");
               
 
                 if (dsJLDataRealTime.Tables[ZCID].Rows.Count > 0)
@@ -567,7 +572,7 @@ namespace ConsoleGetPLCData
                     dtZhan.TableName = "集输站场";
 
                     //分割连接的多个PLC站场
-                    DataTable dtTempZhan = dtZhan.Copy();
+                    dtTempZhan = dtZhan.Copy();
                     for (int i = 0; i < dtZhan.Rows.Count; i++)
                     {
 
