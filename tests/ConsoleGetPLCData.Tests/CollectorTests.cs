@@ -58,6 +58,8 @@ namespace ConsoleGetPLCData.Tests
             Assert.Equal("1", run.Row("T4_0", "T4a")["LinkStatu"]);
             Assert.Equal("20.5", run.Row("T4_0", "T4a")["WD"]);
             Assert.Equal("0", run.Row("T4_1", "T4b")["LinkStatu"]);
+            int refused = run.Output().Count(line => line.Contains("T4_1网络连接故障"));
+            Assert.InRange(refused, 1, (DateTime.Now - run.Started).TotalMilliseconds / 5000 + 2);
         }
 
         [Fact]
@@ -65,7 +67,8 @@ namespace ConsoleGetPLCData.Tests
         {
             Dictionary<string, string> first = run.Row("G0", "3"), second = run.Row("G0", "4");
             Assert.Equal(new[] { "10.5", "0", "7000.5" }, new[] { first["WD"], first["SSL"], first["LJL"] });
-            Assert.Equal(new[] { "11.5", "400.5", "8000.5" }, new[] { second["WD"], second["SSL"], second["LJL"] });
+            Assert.Equal(new[] { "11.5", "400.5", "8000.5", "1" }, new[] { second["WD"], second["SSL"], second["LJL"], second["LinkStatu"] });
+            Assert.NotEqual("", first["RTIME"]);
 
             Dictionary<string, string> meter = run.Row("G5", "5");
             Assert.Equal(new[] { "120.5", "12.5", "1250.5", "15.5" }, new[] { meter["SSL"], meter["SSGKLL"], meter["LJL"], meter["WD"] });
@@ -122,17 +125,29 @@ namespace ConsoleGetPLCData.Tests
             Assert.True(CollectorRun.WaitFor(() => string.CompareOrdinal(run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0]["ReadTime"].ToString(), before) > 0, 15));
             DataRow par = run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0];
             Assert.Equal(new object[] { "91.5", "100", "0.6" }, new[] { par["CH4"], par["GJ"], par["Gr"] });
+
+            // T4a is on the first address of the split T4, polled more slowly than the snapshots:
+            // asked for just after a pass, it is read on the next one.
+            string seen = run.Row("T4_0", "T4a")["RTIME"];
+            Assert.True(CollectorRun.WaitFor(() => run.Row("T4_0", "T4a")["RTIME"] != seen, 15));
+            string requested = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            GetData_PLC.OracleLink.ExecuteNonQuery("update RV2_BASEINFO set READPARFLAG = '1' where ID = 'T4a'", "JLXT", "");
+            Assert.True(CollectorRun.WaitFor(() => Jlxt("select READPARFLAG from RV2_BASEINFO where ID = 'T4a'") == "", 15));
+            Assert.True(CollectorRun.WaitFor(() => string.CompareOrdinal(run.Table(@"Data\par\T4_0.xml").Rows[0]["ReadTime"].ToString(), requested) > 0, 15));
         }
 
         [Fact]
         public void ClockSyncWritesTheServerTimeIntoThePlcOnRequest()
         {
             DateTime requested = DateTime.Now.AddSeconds(-1);
-            GetData_PLC.OracleLink.ExecuteNonQuery("update SYS_ORGANISE set TBTIME = '1' where ORG_ID = 'E1'", "JLXT", "");
+            GetData_PLC.OracleLink.ExecuteNonQuery("update SYS_ORGANISE set TBTIME = '1' where ORG_ID in ('E1', 'T4')", "JLXT", "");
 
-            Assert.True(CollectorRun.WaitFor(() => Jlxt("select TBTIME from SYS_ORGANISE where ORG_ID = 'E1'") == "", 15));
-            Assert.True(CollectorRun.WaitFor(() => DateTime.Parse(run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuTime"].ToString()) > requested, 20));
-            Assert.Equal("成功", run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["TongBuFlag"]);
+            Assert.True(CollectorRun.WaitFor(() => Jlxt("select count(*) from SYS_ORGANISE where ORG_ID in ('E1', 'T4') and TBTIME = '1'") == "0", 15));
+            foreach (string station in new[] { "E1", "T4_0" })
+            {
+                Assert.True(CollectorRun.WaitFor(() => DateTime.Parse(run.Table(@"Data\RealTime\DateTime\" + station + ".xml").Rows[0]["TongBuTime"].ToString()) > requested, 20), station);
+                Assert.Equal("成功", run.Table(@"Data\RealTime\DateTime\" + station + ".xml").Rows[0]["TongBuFlag"]);
+            }
             string[] writes = run.Output().Where(line => line.StartsWith("PLC write")).ToArray();
             Assert.Contains("PLC write 380 = " + Convert.ToInt32(DateTime.Now.Year.ToString(), 16), writes);
             Assert.Contains("PLC write 384 = 1", writes);
@@ -151,6 +166,11 @@ namespace ConsoleGetPLCData.Tests
             Dictionary<string, string> restarted = run.Row("E1", "2");
             Assert.Equal(new[] { "E1差压计量点", "差压", "800.5", "1" }, new[] { restarted["JLD_NAME"], restarted["MeterTYPE"], restarted["SSL"], restarted["LinkStatu"] });
             Assert.Equal(2, ((System.Collections.ArrayList)run.Station("E1")["rows"]).Count);
+
+            requested = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            GetData_PLC.OracleLink.ExecuteNonQuery("update control set THREADRESTARTFLAG = '1', THREAD_ZCID = 'T4_0' where ID = 1", "DTJK", "");
+            Assert.True(CollectorRun.WaitFor(() => run.Output().Contains("重启双址站_0采集成功"), 15));
+            Assert.True(CollectorRun.WaitFor(() => string.CompareOrdinal(run.Row("T4_0", "T4a")["RTIME"], requested) > 0, 15));
         }
     }
 }

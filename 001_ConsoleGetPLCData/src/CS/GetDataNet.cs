@@ -42,8 +42,7 @@ namespace ConsoleGetPLCData.CS
             while (true)
             {
                 int ZCDataRowCount;
-                // The using disposes the client at the end of every pass, also when continue skips
-                // the sleep.
+                // The using disposes the client at the end of every pass.
                 using (client = new TcpClient())
                 {
                     try
@@ -111,6 +110,7 @@ namespace ConsoleGetPLCData.CS
                                 // readparflag is set back to "1".
                                 JLRow["readparflag"] = "0";
                                 drPars[0]["ReadTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                                ProgramGetData.blWriteParXMLFlag = true;
 
                             }
                             #endregion
@@ -180,13 +180,11 @@ namespace ConsoleGetPLCData.CS
                         if (err.Message != null)
                         {
                             ProgramGetData.strAppend(DateTime.Now.ToString() + "------" + Station.ZCName + Station.ZCID + "计量点 读取寄存器错误！");
-                            // Skipping the sleep makes the next pass reconnect at once after a
-                            // read error.
-                            continue;
                         }
                     }
 
-                    // readDiffTime is taken as milliseconds, as Thread.Sleep expects.
+                    // readDiffTime is taken as milliseconds, as Thread.Sleep expects. A failed
+                    // pass waits it like any other.
                     Thread.Sleep(Station.readDiffTime);
                 }
             }

@@ -137,6 +137,7 @@ namespace ConsoleGetPLCData.CS
                                 // read is retried on the next round.
                                 obj1["readparflag"] = "0";
                                 drTemp[0]["ReadTime"] = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                                ProgramGetData.blWriteParXMLFlag = true;
                             }
                             #endregion
 
@@ -211,12 +212,10 @@ namespace ConsoleGetPLCData.CS
                     }
                     catch (Exception ex)
                     {
-                        // continue skips the Thread.Sleep below. After a register read error the
-                        // loop reconnects at once with no pause.
+                        // A failed round waits the station's interval like any other.
                         if (ex.Message != null)
                         {
                             ProgramGetData.strAppend(System.DateTime.Now.ToString() + "------" + Station.ZCName + Station.ZCID + "计量点 读取寄存器错误！");
-                            continue;
                         }
                     }
 
@@ -541,6 +540,8 @@ namespace ConsoleGetPLCData.CS
                     dr["JRSJ"] = drDataTemp[Index0X03]["JRSJ"];
                     dr["ZRSJ"] = drDataTemp[Index0X03]["ZRSJ"];
                     dr["YBZT"] = drDataTemp[Index0X03]["YBZT"];
+                    dr["RTIME"] = drDataTemp[Index0X03]["RTIME"];
+                    dr["LinkStatu"] = drDataTemp[Index0X03]["LinkStatu"];
                     try
                     {
                         if (dr["MeterTYPE"].ToString() == "脉冲")
