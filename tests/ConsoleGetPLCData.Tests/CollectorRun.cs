@@ -24,6 +24,8 @@ namespace ConsoleGetPLCData.Tests
         public const string G0Registers = "400=10.5 406=0.0 412=7000.5 420=11.5 426=400.5 432=8000.5";
         public const string G5Registers = "1:4=120.5 1:6=12.5 1:8=1250.5 1:10=15.5 2:4=80.5 2:6=9.5 2:8=2100.5";
 
+        /// <summary>T4's READTIMESPAN, in milliseconds.</summary>
+        public const int T4Interval = 5000;
         public readonly DateTime Started = DateTime.Now;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "collector-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> processes = new List<Process>();
@@ -33,7 +35,7 @@ namespace ConsoleGetPLCData.Tests
         {
             RemoveT4();
             OracleLink.ExecuteNonQuery("insert into SYS_ORGANISE (ORG_ID, ORG_NAME, PARENT_ORG_ID, STATE, PLC, IP, PORT, NETTYPE, DEVICETYPE, READTIMESPAN, TBTIME) "
-                + "values ('T4', '双址站', 'D1', '启用', '1', '127.0.0.1,127.0.0.1', '5020,5029', '0', '0', '5000', '')", "JLXT", "");
+                + "values ('T4', '双址站', 'D1', '启用', '1', '127.0.0.1,127.0.0.1', '5020,5029', '0', '0', '" + T4Interval + "', '')", "JLXT", "");
             OracleLink.ExecuteNonQuery("insert into RV2_BASEINFO (ID, XH, JLD_ID, JLD_NAME, STATION_NAME, DEVICE_ID, PLC, FLOWMETER_TYPE, AZDD, READPARFLAG) "
                 + "values ('T4a', 'XT4a', '0', '双址一号', 'T4', '0', '1', '差压', '', ''), ('T4b', 'XT4b', '1', '双址二号', 'T4', '1', '1', '差压', '', '')", "JLXT", "");
             Directory.CreateDirectory(Dir);

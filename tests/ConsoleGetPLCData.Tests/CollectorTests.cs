@@ -59,7 +59,7 @@ namespace ConsoleGetPLCData.Tests
             Assert.Equal("20.5", run.Row("T4_0", "T4a")["WD"]);
             Assert.Equal("0", run.Row("T4_1", "T4b")["LinkStatu"]);
             int refused = run.Output().Count(line => line.Contains("T4_1网络连接故障"));
-            Assert.InRange(refused, 1, (DateTime.Now - run.Started).TotalMilliseconds / 5000 + 2);
+            Assert.InRange(refused, 1, (DateTime.Now - run.Started).TotalMilliseconds / CollectorRun.T4Interval + 2);
         }
 
         [Fact]
