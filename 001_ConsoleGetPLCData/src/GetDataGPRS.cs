@@ -18,10 +18,11 @@ namespace ConsoleGetPLCData
         private stStation Station = new stStation();
         ModbusIpMaster master;//modbus主站
         TcpClient client;//连接对象
-        static int intTimes = 0;//由于监听网络数据发送线程休眠时间不一致而导致的无法连接DTU的问题，设置此变量，当连接5次DTU启自动等待
+        int intTimes = 0;//由于监听网络数据发送线程休眠时间不一致而导致的无法连接DTU的问题，设置此变量，当连接5次DTU启自动等待
         bool WriteDateTimeFlag;
-        static bool blReadSucess = false;
+        bool blReadSucess = false;
         bool SaveFlag;
+        DateTime FlowDay;//今日及昨日流量所属的日期
 
         DataTable dtToday_Flow = new DataTable();
         DataTable dtYesToday_FLOW = new DataTable();
@@ -38,11 +39,12 @@ namespace ConsoleGetPLCData
         }
         private void GetDataByGPRS_YB()//监听IP和端口的方法 
         {
+            Socket socket = null;
             try
             {
                 // One listening socket per station, bound to its configured address; a bind
-                // failure is only logged and that station is never polled.
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);//初始化Socket管理对象
+                // failure is only logged, the socket closed, and that station is never polled.
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);//初始化Socket管理对象
                 IPAddress iaddr = IPAddress.Parse(Station.ip);//解析真实IP 对于127.0.0.1是回路地址 指的是主机自己
                 IPEndPoint endpoint = new IPEndPoint(iaddr, Station.port);//声明端口对象
                 socket.Bind(endpoint);//将Socket与端口和地址绑定在一起
@@ -54,6 +56,8 @@ namespace ConsoleGetPLCData
             }
             catch (Exception exception)
             {
+                if (socket != null)
+                    socket.Close();
                 ProgramGetData.strAppend(DateTime.Now.ToString() + "------" + Station.ZCName + exception.Message);
             }
         }
@@ -68,8 +72,8 @@ namespace ConsoleGetPLCData
             Socket server = o as Socket;
             try
             {
-                // Only one connection is ever accepted; a DTU that reconnects is not picked up
-                // again by this listener.
+                // The first connection is accepted here; when it drops, AcceptCallback accepts the
+                // DTU's next one.
                 server.BeginAccept(new AsyncCallback(AcceptCallback), server);//用回调的形式开启与DTU通信通道，直接调用方法
                 ProgramGetData.strAppend(DateTime.Now.ToString() + "------" + Station.ZCName + "连接成功！");
             }
@@ -118,9 +122,9 @@ namespace ConsoleGetPLCData
                                 data = CS.TranData.Modbus_ReadData(1, 0x03, 0x10, 0x04);
                                 data = CS.TranData.Modbus_ReadData(1, 0x03, 400 + 20 * jldID, 0x14);
                                 handler.Send(data);//发送
-                                // Each send arms another BeginReceive on the same state buffer, so
-                                // replies from different meters all land in the one shared buffer.
-                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_PLC), state);//准备接收麦克数据
+                                // A receive is posted only when none is waiting, so each reply lands
+                                // in the shared buffer through one callback.
+                                state.BeginReceive(new AsyncCallback(ReadCallback_PLC));//准备接收麦克数据
                                 System.Threading.Thread.Sleep(1000);//1秒内完成对PLC的采集
                             }
                             break;
@@ -133,12 +137,11 @@ namespace ConsoleGetPLCData
                                 string strprint = DateTime.Now.ToString() + "------" + Station.ZCName + "-发送采集命令：" + getString(data, 8);
                                 Console.WriteLine(strprint);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_PG), state);//准备接收PLC数据
+                                state.BeginReceive(new AsyncCallback(ReadCallback_PG));//准备接收PLC数据
                                 #region 保存当天，昨日流量
-                                // The save is triggered only if a pass happens to run at exactly
-                                // 00:00:10; with one-second sleeps per meter and the loop's 2–3 s
-                                // pauses, that second can be missed on some days.
-                                if (System.DateTime.Now.Hour == 0 & System.DateTime.Now.Minute == 0 & System.DateTime.Now.Second == 10)
+                                // The save is triggered by the first pass after the date has moved
+                                // past the day the baselines were loaded for.
+                                if (System.DateTime.Today != FlowDay)
                                 {
                                     SaveFlag = true;
                                 }
@@ -163,7 +166,7 @@ namespace ConsoleGetPLCData
                                 string strprint = DateTime.Now.ToString() + "------" + Station.ZCName + "-发送采集命令：" + getString(data, 8);
                                 Console.WriteLine(strprint);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_103), state);//准备接收PLC数据
+                                state.BeginReceive(new AsyncCallback(ReadCallback_103));//准备接收PLC数据
                             }
                             break;
                         case "4":
@@ -177,7 +180,7 @@ namespace ConsoleGetPLCData
                                 string strprint = DateTime.Now.ToString() + "------" + Station.ZCName + "-发送采集命令：" + getString(data, 8);
                                 Console.WriteLine(strprint);
                                 Thread.Sleep(2000);
-                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_CSB), state);//准备接收PLC数据
+                                state.BeginReceive(new AsyncCallback(ReadCallback_CSB));//准备接收PLC数据
                             }
                             break;
                         case "5":
@@ -189,10 +192,10 @@ namespace ConsoleGetPLCData
                                 string strprint = DateTime.Now.ToString() + "------" + Station.ZCName + "-发送采集命令：" + getString(data, 8);
                                 Console.WriteLine(strprint);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_WZFX), state);//准备接收PLC数据
+                                state.BeginReceive(new AsyncCallback(ReadCallback_WZFX));//准备接收PLC数据
                                 
                                 #region 保存当天，昨日流量
-                                if (System.DateTime.Now.Hour == 0 & System.DateTime.Now.Minute == 0 & System.DateTime.Now.Second == 10)
+                                if (System.DateTime.Today != FlowDay)
                                 {
                                     SaveFlag = true;
                                 }
@@ -214,7 +217,7 @@ namespace ConsoleGetPLCData
                                 string strprint = DateTime.Now.ToString() + "------" + Station.ZCName + "-发送采集命令：" + getString(data, 8);
                                 Console.WriteLine(strprint);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_103), state);//准备接收PLC数据
+                                state.BeginReceive(new AsyncCallback(ReadCallback_103));//准备接收PLC数据
                             }
                             break;
                         default:
@@ -224,9 +227,15 @@ namespace ConsoleGetPLCData
                 catch (Exception ex)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + "------" + ex.Message);
+                    // The DTU dropped the connection: close it and wait for it to connect again.
+                    if (!handler.Connected)
+                    {
+                        handler.Close();
+                        listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
+                        return;
+                    }
                 }
-                // In the last minute of the day the loop runs every 2 s so a pass is more likely
-                // to land on the midnight save second.
+                // In the last minute of the day the loop runs every 2 s.
                 if (System.DateTime.Now.Hour == 23 && System.DateTime.Now.Minute == 59)
                 {
                     System.Threading.Thread.Sleep(2000);
@@ -245,8 +254,7 @@ namespace ConsoleGetPLCData
                         System.Threading.Thread.Sleep(3000);
                     }
                 }
-                // intTimes is static, so every station's loop shares and advances the same
-                // counter.
+                // Each station's loop advances its own counter.
                 intTimes++;
             }
         }
@@ -278,6 +286,7 @@ namespace ConsoleGetPLCData
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
+                state.receiving = 0;
                 int revDataLength = state.buffer[2];//获取数据长度
 
                 #region 保存采集到的回复数据
@@ -311,7 +320,7 @@ namespace ConsoleGetPLCData
                 #endregion
 
                 //继续等待回复数据
-                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_PLC), state);
+                state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
             }
             catch (Exception) { }
         }
@@ -326,6 +335,7 @@ namespace ConsoleGetPLCData
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的威尔父数据放到byte数组当中
+                state.receiving = 0;
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 // The reply's first byte is the Modbus slave address; requests use jldID + 1 as
@@ -367,7 +377,7 @@ namespace ConsoleGetPLCData
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldID]["SYL"] = "";//润乾有效格如
                     // The next receive is armed only after a full 60-byte frame; any other length
                     // ends this receive chain until the polling loop issues a new BeginReceive.
-                    handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_WZFX), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_WZFX));
                 }
                 #endregion
 
@@ -431,6 +441,7 @@ namespace ConsoleGetPLCData
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
+                state.receiving = 0;
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 int jldID = state.buffer[0] - 1;//获取计量点ice
@@ -463,7 +474,7 @@ namespace ConsoleGetPLCData
 
                     ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[jldID]["Gr"] = ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldID]["SYL"];//格如公式系数
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldID]["SYL"] = "";//润乾有效格如
-                    handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_PG), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_PG));
 
                 }
                 #endregion
@@ -518,6 +529,7 @@ namespace ConsoleGetPLCData
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
+                state.receiving = 0;
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 int jldID = state.buffer[0] - 1;//获取计量点ice
@@ -550,10 +562,8 @@ namespace ConsoleGetPLCData
 
                     ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[jldID]["Gr"] = ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldID]["SYL"];//格如公式系数
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldID]["SYL"] = "";//润乾有效格如
-                    // The next reply is routed to ReadCallback_PG, which accepts only 32-byte
-                    // frames, so later 30-byte replies are parsed only through the receive armed
-                    // by the polling loop.
-                    handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_PG), state);
+                    // The next reply comes back here too.
+                    state.BeginReceive(new AsyncCallback(ReadCallback_CSB));
                 }
                 #endregion
                 #region 计算计量点今日流量
@@ -605,6 +615,7 @@ namespace ConsoleGetPLCData
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
+                state.receiving = 0;
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 int jldID = state.buffer[0] - 1;//获取计量点ice
@@ -623,7 +634,7 @@ namespace ConsoleGetPLCData
                     blReadSucess = true;
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldID]["JLD_NAME"] = ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[jldID]["JLD_NAME"];//计量点名称
 
-                    handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback_103), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_103));
                 }
                 #endregion
             }
@@ -670,12 +681,12 @@ namespace ConsoleGetPLCData
             // that date finds today's starting totals; the day before that gives yesterday's.
             DateTime dtDateTemper = DateTime.Now.AddDays(-1);
             dtDateTemper = DateTime.Parse(dtDateTemper.ToString("yyyy-MM-dd"));
-            // ToShortDateString follows the current culture, and the pattern 'yyyy-mm-dd' matches
-            // only if the short date uses dashes in that order.
-            string strSQL = GetData_PLC.SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + EscapeSql(Station.ZCID) + "' and  RTIME=to_date('" + dtDateTemper.ToShortDateString() + "', 'yyyy-mm-dd') order by JLD_ID";
+            FlowDay = dtDateTemper.AddDays(1);
+            // The dates are written as yyyy-MM-dd to match the pattern 'yyyy-mm-dd'.
+            string strSQL = GetData_PLC.SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + EscapeSql(Station.ZCID) + "' and  RTIME=to_date('" + dtDateTemper.ToString("yyyy-MM-dd") + "', 'yyyy-mm-dd') order by JLD_ID";
 
             dtToday_Flow = GetData_PLC.OracleLink.ExecuteDataTable(strSQL, "DTJK", "");//当天行表
-            strSQL = GetData_PLC.SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + EscapeSql(Station.ZCID) + "' and  RTIME=to_date('" + dtDateTemper.AddDays(-1).ToShortDateString() + "', 'yyyy-mm-dd') order by JLD_ID";
+            strSQL = GetData_PLC.SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + EscapeSql(Station.ZCID) + "' and  RTIME=to_date('" + dtDateTemper.AddDays(-1).ToString("yyyy-MM-dd") + "', 'yyyy-mm-dd') order by JLD_ID";
 
             dtYesToday_FLOW = GetData_PLC.OracleLink.ExecuteDataTable(strSQL, "DTJK", "");//当天行表
         }
@@ -692,25 +703,24 @@ namespace ConsoleGetPLCData
         }
 
         /// <summary>
-        /// Builds "YYYY-MM-DD HH:MM:SS" from register pairs at bytes 3..10, each pair read low byte
-        /// after high byte swapped, so bytes 4,3 give the year text. Example: bytes 01 D7 09 1D 01
-        /// 13 0D 18 yield "D701-1D-09 13:01:180D" only if the device sends BCD in that order; the
-        /// text is the hex digits, not decimal values.
+        /// Builds "YYYY-MM-DD HH:MM:SS" from the BCD registers at bytes 3..10, each register high
+        /// byte first, so bytes 3,4 give the year text. Example: bytes 20 26 12 13 15 30 00 45
+        /// yield "2026-12-13 15:30:45"; the seconds register's high byte 00 is left out.
         /// </summary>
         string getPLCDateTime(byte[] plc_DateTime)
         {
             //00 00 00 00 01 D7 09 1D 01 13 0D 18 A0 2B 
             string[] strTime = new string[4];
-            strTime[0] = plc_DateTime[4].ToString("X2") + plc_DateTime[3].ToString("X2");
-            strTime[1] = plc_DateTime[6].ToString("X2") + plc_DateTime[5].ToString("X2");
-            strTime[2] = plc_DateTime[8].ToString("X2") + plc_DateTime[7].ToString("X2");
-            strTime[3] = plc_DateTime[10].ToString("X2") + plc_DateTime[9].ToString("X2");
+            strTime[0] = plc_DateTime[3].ToString("X2") + plc_DateTime[4].ToString("X2");
+            strTime[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2");
+            strTime[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2");
+            strTime[3] = plc_DateTime[9].ToString("X2") + plc_DateTime[10].ToString("X2");
             string str1 = strTime[0], str2 = strTime[1], str3 = strTime[2], str4 = strTime[3];
             string strTempDateTime;
             // Substring(0,2)/(2,2) assume every part is exactly four hex characters, which X2 on
             // two bytes always gives.
             strTempDateTime = str1 + "-" + str2.Substring(0, 2) + "-" + str2.Substring(2, 2)
-                + " " + str3.Substring(0, 2) + ":" + str3.Substring(2, 2) + ":" + str4;
+                + " " + str3.Substring(0, 2) + ":" + str3.Substring(2, 2) + ":" + str4.Substring(2, 2);
             return strTempDateTime;
         }
     }

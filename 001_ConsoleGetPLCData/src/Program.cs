@@ -214,12 +214,13 @@ namespace ConsoleGetPLCData
                         {
                             string strTableName = dtTemp.TableName;
                             dtTemp.WriteXml(strDataPath_JlData + dtTemp.TableName + ".xml", XmlWriteMode.WriteSchema);
-                            // A failure while building one station's JSON skips only that station.
-                            // The other stations still go into Total.json.
+                            // A failure while building one station's JSON ("错误") leaves only that
+                            // station out of Total.json.
                             try
                             {
                                 string Str1 = DataTableToJson(dtTemp, dsZhanDateTime.Tables[strTableName], strTableName);
-                                Json = Json + "\"" + dtTemp.TableName + "\":" + Str1 + ",";
+                                if (Str1 != "错误")
+                                    Json = Json + "\"" + dtTemp.TableName + "\":" + Str1 + ",";
                                 System.IO.File.WriteAllText(strDataPath_JlData + "\\JSON\\" + dtTemp.TableName + ".json", Str1);
                             }
                             catch (Exception ex)
@@ -577,6 +578,7 @@ namespace ConsoleGetPLCData
                     {
 
                         String[] strIp = dtZhan.Rows[i]["IP"].ToString().Split(',');
+                        // Several addresses may share one port, given once.
                         String[] strPort = dtZhan.Rows[i]["PORT"].ToString().Split(',');
                         if (strIp.Length > 1)
                         {
@@ -593,7 +595,7 @@ namespace ConsoleGetPLCData
                                 dr["org_id"] = dtZhan.Rows[i]["org_id"].ToString() + "_" + j.ToString();
                                 dr["org_name"] = dtZhan.Rows[i]["org_name"].ToString() + "_" + j.ToString();
                                 dr["IP"] = strIp[j];
-                                dr["PORT"] = strPort[j];
+                                dr["PORT"] = strPort.Length > j ? strPort[j] : strPort[0];
                                 dtTempZhan.Rows.Add(dr);
                             }
 

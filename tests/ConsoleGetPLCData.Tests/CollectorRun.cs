@@ -11,8 +11,9 @@ namespace ConsoleGetPLCData.Tests
 {
     /// <summary>
     /// Runs the collector as a user does, from a fresh working folder, against the database stand-in
-    /// with its sample data (stubs/db/setup.sh) plus a two-address Ethernet station T4 polled every 5 s, and against the
-    /// device stand-ins: the PLC of E1 and T4's first address on port 5020, the DTUs of G0 and G5.
+    /// with its sample data (stubs/db/setup.sh) plus a two-address Ethernet station T4 polled every 5 s and a
+    /// two-address station T5 without points whose addresses share one port, and against the device
+    /// stand-ins: the PLC of E1 and T4's first address on port 5020, the DTUs of G0 and G5.
     /// T4's second address (port 5029) has no device, so its connection is refused.
     /// </summary>
     public sealed class CollectorRun : IDisposable
@@ -29,11 +30,14 @@ namespace ConsoleGetPLCData.Tests
         public readonly DateTime Started = DateTime.Now;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "collector-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> processes = new List<Process>();
+        private Process g5Dtu;
         private readonly List<string> output = new List<string>();
 
         public CollectorRun()
         {
-            RemoveT4();
+            RemoveTestStations();
+            OracleLink.ExecuteNonQuery("insert into SYS_ORGANISE (ORG_ID, ORG_NAME, PARENT_ORG_ID, STATE, PLC, IP, PORT, NETTYPE, DEVICETYPE, READTIMESPAN, TBTIME) "
+                + "values ('T5', '共端口站', 'D1', '启用', '1', '127.0.0.1,127.0.0.1', '5020', '0', '0', '5000', '')", "JLXT", "");
             OracleLink.ExecuteNonQuery("insert into SYS_ORGANISE (ORG_ID, ORG_NAME, PARENT_ORG_ID, STATE, PLC, IP, PORT, NETTYPE, DEVICETYPE, READTIMESPAN, TBTIME) "
                 + "values ('T4', '双址站', 'D1', '启用', '1', '127.0.0.1,127.0.0.1', '5020,5029', '0', '0', '" + T4Interval + "', '')", "JLXT", "");
             OracleLink.ExecuteNonQuery("insert into RV2_BASEINFO (ID, XH, JLD_ID, JLD_NAME, STATION_NAME, DEVICE_ID, PLC, FLOWMETER_TYPE, AZDD, READPARFLAG) "
@@ -41,14 +45,14 @@ namespace ConsoleGetPLCData.Tests
             Directory.CreateDirectory(Dir);
             Start("Device.exe", "plc 5020 " + PlcRegisters);
             Start("Device.exe", "dtu 127.0.0.1:6000 " + G0Registers);
-            Start("Device.exe", "dtu 127.0.0.1:6005 " + G5Registers);
+            g5Dtu = Start("Device.exe", "dtu 127.0.0.1:6005 " + G5Registers);
             Start("ConsoleGetPLCData.exe", "");
             WaitFor(() => Table(@"Data\RealTime\ScData.xml").Select("SCID='1' and SsOutTotal='120.5'").Length == 1
                 && Row("G0", "4")["SSL"] == "400.5" && Row("G5", "6")["SSL"] == "80.5"
                 && Row("E1", "2")["SSGKLL"] != "", 90);
         }
 
-        private void Start(string exe, string arguments)
+        private Process Start(string exe, string arguments)
         {
             Process process = Process.Start(Mono(exe, arguments, Dir));
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
@@ -56,6 +60,17 @@ namespace ConsoleGetPLCData.Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             processes.Add(process);
+            return process;
+        }
+
+        /// <summary>Ends G5's DTU, as when the unit drops its link, and starts it again; returns the output lines so far.</summary>
+        public int RestartG5Dtu()
+        {
+            g5Dtu.Kill();
+            g5Dtu.WaitForExit();
+            int seen = Output().Length;
+            g5Dtu = Start("Device.exe", "dtu 127.0.0.1:6005 " + G5Registers);
+            return seen;
         }
 
         /// <summary>Runs one of the built programs under Mono as README.md says, with its standard streams redirected.</summary>
@@ -139,8 +154,9 @@ namespace ConsoleGetPLCData.Tests
             throw new KeyNotFoundException(station + "/" + id);
         }
 
-        private static void RemoveT4()
+        private static void RemoveTestStations()
         {
+            OracleLink.ExecuteNonQuery("delete from SYS_ORGANISE where ORG_ID = 'T5'", "JLXT", "");
             OracleLink.ExecuteNonQuery("delete from SYS_ORGANISE where ORG_ID = 'T4'", "JLXT", "");
             OracleLink.ExecuteNonQuery("delete from RV2_BASEINFO where STATION_NAME = 'T4'", "JLXT", "");
         }
@@ -158,7 +174,7 @@ namespace ConsoleGetPLCData.Tests
                 {
                 }
             }
-            RemoveT4();
+            RemoveTestStations();
             try
             {
                 Directory.Delete(Dir, true);

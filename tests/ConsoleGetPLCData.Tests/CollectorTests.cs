@@ -22,12 +22,13 @@ namespace ConsoleGetPLCData.Tests
             DataSet live = run.Set(@"Data\Config\dsJlDataRealTime.xml");
             DataSet pars = run.Set(@"Data\Config\dsPparameter.xml");
             DataSet times = run.Set(@"Data\Config\dsZhanDateTime.xml");
-            foreach (string id in new[] { "E1", "G0", "G5", "T4_0", "T4_1" })
+            foreach (string id in new[] { "E1", "G0", "G5", "T4_0", "T4_1", "T5_0", "T5_1" })
                 Assert.True(live.Tables.Contains(id) && pars.Tables.Contains(id) && times.Tables.Contains(id), id);
             Assert.False(live.Tables.Contains("T4"));
             Assert.Equal("T4a", ((DataRow)Assert.Single(live.Tables["T4_0"].Rows))["ID"]);
             Assert.Equal("T4b", ((DataRow)Assert.Single(live.Tables["T4_1"].Rows))["ID"]);
             Assert.Equal("双址站_1", times.Tables["T4_1"].Rows[0]["ZCNAME"]);
+            Assert.Equal("共端口站_1", times.Tables["T5_1"].Rows[0]["ZCNAME"]);
 
             DataRow pulse = live.Tables["E1"].Select("ID='1'")[0];
             Assert.Equal(new object[] { "E1脉冲计量点", "0", "脉冲", "E1", "以太网站", "D1", "1" },
@@ -48,7 +49,7 @@ namespace ConsoleGetPLCData.Tests
             Dictionary<string, string> dp = run.Row("E1", "2");
             Assert.Equal((1615.7238 * 800.5f * 0.6f / 100f).ToString("#.#"), dp["SSGKLL"]);
             Assert.Equal(new[] { "45.5", "正常" }, new[] { dp["CY"], dp["CXFlag"] });
-            Assert.Equal("2026-12-13 15:30:0045", run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["PLCTime"]);
+            Assert.Equal("2026-12-13 15:30:45", run.Table(@"Data\RealTime\DateTime\E1.xml").Rows[0]["PLCTime"]);
 
             Assert.True(CollectorRun.WaitFor(() => run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0]["GJ"].ToString() == "100", 10));
             DataRow par = run.Table(@"Data\par\E1.xml").Select("JLD_ID='1'")[0];
@@ -75,6 +76,10 @@ namespace ConsoleGetPLCData.Tests
             Assert.Equal(new[] { "250.5", "100", "1", "" }, new[] { meter["JRL"], meter["ZRL"], meter["LinkStatu"], meter["SYL"] });
             Dictionary<string, string> other = run.Row("G5", "6");
             Assert.Equal(new[] { "100.5", "" }, new[] { other["JRL"], other["ZRL"] });
+
+            // The DTU drops its link and connects again: the collector takes the new connection and polls it.
+            int seen = run.RestartG5Dtu();
+            Assert.True(CollectorRun.WaitFor(() => run.Output().Skip(seen).Contains("DTU slave 1 read 30 registers from 4"), 30));
         }
 
         [Fact]
@@ -82,9 +87,9 @@ namespace ConsoleGetPLCData.Tests
         {
             Dictionary<string, object> total = new System.Web.Script.Serialization.JavaScriptSerializer()
                 .Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(run.File(@"Data\RealTime\JlData\JSON\Total.json")));
-            Assert.Equal(new[] { "E1", "G0", "G5", "T4_0", "T4_1" }, new SortedSet<string>(total.Keys));
+            Assert.Equal(new[] { "E1", "G0", "G5", "T4_0", "T4_1", "T5_0", "T5_1" }, new SortedSet<string>(total.Keys));
             Dictionary<string, object> e1 = run.Station("E1");
-            Assert.Equal(new object[] { 2, "D1", "一号作业区", "以太网站", "2026-12-13 15:30:0045" },
+            Assert.Equal(new object[] { 2, "D1", "一号作业区", "以太网站", "2026-12-13 15:30:45" },
                 new[] { e1["total"], e1["Dept_ID"], e1["Dept_Name"], e1["Station_Name"], e1["Time"] });
             Assert.Equal("双址站0", run.Station("T4_0")["Station_Name"]);
             Assert.Contains(new Dictionary<string, object> { { "field", "SSL" }, { "title", "瞬时流量(Nm³/d)" } }, ((System.Collections.IEnumerable)e1["title"]).Cast<object>());

@@ -69,7 +69,9 @@ namespace ConsoleGetPLCData.CS
                         // The length equals what follows the tag, since data.Length is index plus
                         // the tag length.
                         rawDatagram = rawDatagram.Substring(index + this.endTag.Length, rawDatagram.Length - data.Length);
-                        index = 0;
+                        // The next search starts at the remainder's first character, which may
+                        // itself begin a tag.
+                        index = -1;
 
                     }
                     else

@@ -72,6 +72,8 @@ namespace ConsoleGetPLCData.CS
         //今日及昨日的累积量
         private DataTable dtToday_Flow = new DataTable();
         private DataTable dtYesToday_FLOW = new DataTable();
+        //今日及昨日的累积量所属的日期
+        private DateTime FlowDay;
 
         #region PROPERTY
         /**
@@ -274,9 +276,12 @@ namespace ConsoleGetPLCData.CS
                 //置启动标志
                 _isRun = true;
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-
+                //未能监听时关闭Socket并记录原因
+                if (!_isRun && _svrSock != null)
+                    _svrSock.Close();
+                ProgramGetData.strAppend(System.DateTime.Now.ToString() + "------" + Station.ZCName + ex.Message);
             }
         }
 
@@ -403,11 +408,11 @@ namespace ConsoleGetPLCData.CS
 
             //寻找存在同样属性的Session对象
             Session session = FindSession(client);
-            session.TypeOfExit = exitType;   //给此session赋离开方式标志
 
             //关闭断开的Session对象
             if (session != null)
             {
+                session.TypeOfExit = exitType;   //给此session赋离开方式标志
                 CloseSession(session);
             }
             else
@@ -491,6 +496,9 @@ namespace ConsoleGetPLCData.CS
                         case "0":                  //这里是标准仪表的通讯方式
                             #region 标准仪表类型
                             SendData = TranData.Modbus_ReadData(1, 3, 16, 4);
+                            client.Send(SendData);
+                            state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
+                            System.Threading.Thread.Sleep(1000);
                             for (int j = 0; j < drDataTemp.Length; j++)
                             {
                                 if (j == 0)
@@ -525,9 +533,7 @@ namespace ConsoleGetPLCData.CS
                                 client.Send(SendData);
 
                                 //这里是 PLC出来的方式
-                                client.BeginReceive(state.buffer, 0,
-                                  1024, SocketFlags.None,
-                                  new AsyncCallback(ReadCallback_PLC), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
                                 System.Threading.Thread.Sleep(1000);
                             }
 
@@ -546,13 +552,11 @@ namespace ConsoleGetPLCData.CS
                                 System.Threading.Thread.Sleep(1000);
 
                                 //这里是 PLC出来的方式
-                                client.BeginReceive(state.buffer, 0,
-                                  1024, SocketFlags.None,
-                                  new AsyncCallback(ReadCallback_PG), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_PG));
 
 
-                                //判断当前时间是否为清零时间
-                                if (DateTime.Now.Hour == 0 & DateTime.Now.Minute == 0 & DateTime.Now.Second == 10)
+                                //判断是否已过了累积量所属的日期
+                                if (DateTime.Today != FlowDay)
                                 {
                                     SaveFlag = true;
                                 }
@@ -576,9 +580,7 @@ namespace ConsoleGetPLCData.CS
                                 client.Send(SendData);
                                 System.Threading.Thread.Sleep(1000);
                                 //这里是 PLC出来的方式
-                                client.BeginReceive(state.buffer, 0,
-                                  1024, SocketFlags.None,
-                                  new AsyncCallback(ReadCallback_103), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_103));
                             }
                             break;
                         #endregion
@@ -603,10 +605,7 @@ namespace ConsoleGetPLCData.CS
                                 }
 
                                 System.Threading.Thread.Sleep(2000);
-                                client.BeginReceive(state.buffer,
-                                    0, 1024, SocketFlags.None,
-                                    new AsyncCallback(ReadCallback_CSB),
-                                    state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_CSB));
                             }
                             break;
                         #endregion
@@ -620,10 +619,8 @@ namespace ConsoleGetPLCData.CS
                                 client.Send(SendData);
                                 System.Threading.Thread.Sleep(1000);
                                 //--------------读数据---------------------
-                                client.BeginReceive(state.buffer, 0,
-                                  1024, SocketFlags.None,
-                                  new AsyncCallback(ReadCallback_WZFX), state);
-                                if (DateTime.Now.Hour == 0 & DateTime.Now.Minute == 0 & DateTime.Now.Second == 10)
+                                state.BeginReceive(new AsyncCallback(ReadCallback_WZFX));
+                                if (DateTime.Today != FlowDay)
                                 {
                                     SaveFlag = true;
                                 }
@@ -650,9 +647,7 @@ namespace ConsoleGetPLCData.CS
                                 client.Send(SendData);
                                 System.Threading.Thread.Sleep(1000);
                                 //这里是 PLC出来的方式
-                                client.BeginReceive(state.buffer, 0,
-                                  1024, SocketFlags.None,
-                                  new AsyncCallback(ReadCallback_103), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_103));
 
                             }
                             break;
@@ -664,6 +659,13 @@ namespace ConsoleGetPLCData.CS
 
                 catch (System.Exception)        //socket完成后关闭
                 {
+                    //下位机断开连接时关闭socket，等待其重新连接
+                    if (!client.Connected)
+                    {
+                        client.Close();
+                        svr.BeginAccept(new AsyncCallback(AcceptConn), svr);
+                        return;
+                    }
                 }
 
                 if (DateTime.Now.Hour == 23 && DateTime.Now.Minute == 59)
@@ -696,17 +698,17 @@ namespace ConsoleGetPLCData.CS
         private string getPLCDateTime(byte[] plc_DateTime)
         {
             string[] stemp = new string[4];
-            stemp[0] = plc_DateTime[4].ToString("X2") + plc_DateTime[3].ToString("X2"); ;
-            stemp[1] = plc_DateTime[6].ToString("X2") + plc_DateTime[5].ToString("X2"); ;
-            stemp[2] = plc_DateTime[8].ToString("X2") + plc_DateTime[7].ToString("X2"); ;
-            stemp[3] = plc_DateTime[10].ToString("X2") + plc_DateTime[9].ToString("X2");
+            stemp[0] = plc_DateTime[3].ToString("X2") + plc_DateTime[4].ToString("X2"); ;
+            stemp[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2"); ;
+            stemp[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2"); ;
+            stemp[3] = plc_DateTime[9].ToString("X2") + plc_DateTime[10].ToString("X2");
 
             string year = stemp[0];
             string mounth = stemp[1];
             string day = stemp[2];
             string end = stemp[3];
 
-            string dateTime = year + "-" + mounth.Substring(0, 2) + "-" + mounth.Substring(2, 2) + " " + day.Substring(0, 2) + ":" + day.Substring(2, 2) + ":" + end;
+            string dateTime = year + "-" + mounth.Substring(0, 2) + "-" + mounth.Substring(2, 2) + " " + day.Substring(0, 2) + ":" + day.Substring(2, 2) + ":" + end.Substring(2, 2);
 
             return dateTime;
         }
@@ -717,6 +719,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
                 int bytesRead = client.EndReceive(ar);
+                state.receiving = 0;
                 int ReadLength = state.buffer[2];
 
                 #region 读取PLC时间
@@ -885,7 +888,7 @@ namespace ConsoleGetPLCData.CS
                                 {
                                     mdf_MD = 0.988f;
                                 }
-                                dr["SSGKLL"] = ((mdf_SSL * mdf_WD * 0.101325 * 0.998 / 293.15) / mdf_YL / 24).ToString("#.#");
+                                dr["SSGKLL"] = ((mdf_SSL * mdf_WD * 0.101325 * 0.998 / 293.15) / mdf_YL / 24).ToString("0.#");
                             }
                             else
                             {
@@ -909,10 +912,7 @@ namespace ConsoleGetPLCData.CS
 
 
 
-                client.BeginReceive(state.buffer, 0,
-                    1024, SocketFlags.None,
-                    new AsyncCallback(ReadCallback_PLC),
-                    state);
+                state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
             }
             catch (System.Exception)
             {
@@ -926,12 +926,13 @@ namespace ConsoleGetPLCData.CS
         {
             DateTime yesTerday = DateTime.Now.AddDays(-1);
             yesTerday = DateTime.Parse(yesTerday.ToString("yyyy-MM-dd"));
+            FlowDay = yesTerday.AddDays(1);
             string MySQL = GetData_PLC.SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + EscapeSql(Station.ZCID) + "'" +
-                            " and  RTIME=to_date('" + yesTerday.ToShortDateString()+ "', 'yyyy-mm-dd') order by JLD_ID";
+                            " and  RTIME=to_date('" + yesTerday.ToString("yyyy-MM-dd")+ "', 'yyyy-mm-dd') order by JLD_ID";
             dtToday_Flow = GetData_PLC.OracleLink.ExecuteDataTable(MySQL, "DTJK","");
 
             MySQL = GetData_PLC.SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + EscapeSql(Station.ZCID) + "'" +
-                            " and  RTIME=to_date('" + yesTerday.AddDays(-1).ToShortDateString() + "', 'yyyy-mm-dd') order by JLD_ID";
+                            " and  RTIME=to_date('" + yesTerday.AddDays(-1).ToString("yyyy-MM-dd") + "', 'yyyy-mm-dd') order by JLD_ID";
             dtYesToday_FLOW = GetData_PLC.OracleLink.ExecuteDataTable(MySQL, "DTJK","");
         }
         /// <summary>
@@ -964,6 +965,7 @@ namespace ConsoleGetPLCData.CS
                 Socket client = state.workSocket;
 
                 int bytesRead = client.EndReceive(ar);
+                state.receiving = 0;
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -993,10 +995,7 @@ namespace ConsoleGetPLCData.CS
 
                     ProgramGetData.strAppend("后\t" + System.DateTime.Now.ToString() + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid]), Station.ZCName);
 
-                    client.BeginReceive(state.buffer, 0,
-                    1024, SocketFlags.None,
-                    new AsyncCallback(ReadCallback_WZFX),
-                    state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_WZFX));
                 }
                 #endregion
 
@@ -1053,6 +1052,7 @@ namespace ConsoleGetPLCData.CS
                 Socket client = state.workSocket;
 
                 int bytesRead = client.EndReceive(ar);
+                state.receiving = 0;
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -1081,10 +1081,7 @@ namespace ConsoleGetPLCData.CS
 
                     ProgramGetData.strAppend("后\t" + System.DateTime.Now.ToString() + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid]), Station.ZCName);
 
-                    client.BeginReceive(state.buffer, 0,
-                    1024, SocketFlags.None,
-                    new AsyncCallback(ReadCallback_PG),
-                    state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_PG));
                 }
                 #endregion
 
@@ -1141,6 +1138,7 @@ namespace ConsoleGetPLCData.CS
                 Socket client = state.workSocket;
 
                 int bytesRead = client.EndReceive(ar);
+                state.receiving = 0;
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -1170,10 +1168,7 @@ namespace ConsoleGetPLCData.CS
 
                     ProgramGetData.strAppend("后\t" + System.DateTime.Now.ToString() + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid]), Station.ZCName);
 
-                    client.BeginReceive(state.buffer, 0,
-                    1024, SocketFlags.None,
-                    new AsyncCallback(ReadCallback_PG),
-                    state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_CSB));
                 }
                 #endregion
 
@@ -1238,6 +1233,7 @@ namespace ConsoleGetPLCData.CS
                 Socket client = state.workSocket;
 
                 int bytesRead = client.EndReceive(ar);
+                state.receiving = 0;
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -1246,10 +1242,7 @@ namespace ConsoleGetPLCData.CS
                     ProgramGetData.strAppend("前\t" + System.DateTime.Now.ToString() + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid]), Station.ZCName);
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid].ItemArray = TranData.GetDataTran_GPRS(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid], state.buffer, Station.MeterTYPE).ItemArray;
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid]["JLD_NAME"] = ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[jldid]["JLD_NAME"];
-                    client.BeginReceive(state.buffer, 0,
-                    1024, SocketFlags.None,
-                    new AsyncCallback(ReadCallback_103),
-                    state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_103));
                     ProgramGetData.strAppend("后\t" + System.DateTime.Now.ToString() + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[jldid]), Station.ZCName);
                 }
             }
@@ -1393,7 +1386,7 @@ namespace ConsoleGetPLCData.CS
         }
 
         #endregion
-        static int intTimes = 0;
+        int intTimes = 0;
     }
 
     #endregion

@@ -160,11 +160,11 @@ namespace ConsoleGetPLCData.CS
                                     if (Temp_gj != "")
                                     {
                                         // Example: SSL 2, Gr 0.6, gj 1 gives 1615.7238 × 2 × 0.6 /
-                                        // 1 = 1938.87, shown as "1938.9". With "#.#" a result of 0
-                                        // formats as an empty string, float division by a gj of 0
+                                        // 1 = 1938.87, shown as "1938.9"; a result of 0 shows "0"
+                                        // and 0.25 shows "0.3". Float division by a gj of 0
                                         // gives Infinity rather than an exception, and non-numeric
                                         // text throws FormatException into the catch below.
-                                        JLRow["SSGKLL"] = (1615.7238 * Convert.ToSingle(SSL) * (Convert.ToSingle(Temp_Gr)) / (Convert.ToSingle(Temp_gj))).ToString("#.#");
+                                        JLRow["SSGKLL"] = (1615.7238 * Convert.ToSingle(SSL) * (Convert.ToSingle(Temp_Gr)) / (Convert.ToSingle(Temp_gj))).ToString("0.#");
                                     }
                                     JLRow["CXFlag"] = TranData.GetCxFlag(JLRow["CY"].ToString());
                                 }
@@ -238,8 +238,8 @@ namespace ConsoleGetPLCData.CS
 
         /// <summary>
         /// Registers 16 to 19 hold BCD digits, so printing each word as four hex digits yields the
-        /// decimal digits, e.g. 0x1230 gives "12" and "30". The seconds word is used whole, so 7
-        /// seconds appears as "0007".
+        /// decimal digits, e.g. 0x1230 gives "12" and "30". The seconds word holds 00 in its high
+        /// byte, so 7 seconds appears as "07".
         /// </summary>
         private string getPLCDateTime()
         {
@@ -250,7 +250,7 @@ namespace ConsoleGetPLCData.CS
             string Ds_MiaoS = ds[3].ToString("x4");
 
 
-            string PLCDateTime = Ds_Year + "-" + Ds_MaoSD.Substring(0, 2) + "-" + Ds_MaoSD.Substring(2, 2) + " " + Ds_TSM.Substring(0, 2) + ":" + Ds_TSM.Substring(2, 2) + ":" + Ds_MiaoS;
+            string PLCDateTime = Ds_Year + "-" + Ds_MaoSD.Substring(0, 2) + "-" + Ds_MaoSD.Substring(2, 2) + " " + Ds_TSM.Substring(0, 2) + ":" + Ds_TSM.Substring(2, 2) + ":" + Ds_MiaoS.Substring(2, 2);
             return PLCDateTime;
 
         }
@@ -331,7 +331,8 @@ namespace ConsoleGetPLCData.CS
 
 
     /// <summary>
-    /// Holds the socket, the 1024-byte receive buffer and the text accumulated from it.
+    /// Holds the socket, the 1024-byte receive buffer, the text accumulated from it and whether a
+    /// receive is waiting on it.
     /// </summary>
     public class StateObject
     {
@@ -344,5 +345,18 @@ namespace ConsoleGetPLCData.CS
         public byte[] buffer = new byte[BufferSize];
         // 接收数据的字符串．
         public StringBuilder sb = new StringBuilder();
+        // 1 while a receive is waiting on the buffer.
+        public int receiving = 0;
+
+        /// <summary>
+        /// Posts a receive into the buffer unless one is already waiting, so the polling loop and
+        /// the reply callbacks never have two receives sharing it. A callback sets receiving back
+        /// to 0 once it has ended its receive.
+        /// </summary>
+        public void BeginReceive(AsyncCallback callback)
+        {
+            if (Interlocked.CompareExchange(ref receiving, 1, 0) == 0)
+                workSocket.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, callback, this);
+        }
     }
 }

@@ -21,10 +21,10 @@ namespace ConsoleGetPLCData.CS
         private stStation Station = new stStation();
         private ModbusIpMaster master;
         /// <summary>
-        /// Static, so every station thread shares this counter. Once any thread has passed 5
-        /// rounds, all listener loops switch from the fixed 3 s pause to readDiffTime.
+        /// Rounds of this station's listener loop: after 5 of them it switches from the fixed 3 s
+        /// pause to readDiffTime.
         /// </summary>
-        private static int intTimes = 0;
+        private int intTimes = 0;
         private TcpClient client;
 
         /// <summary>
@@ -37,6 +37,11 @@ namespace ConsoleGetPLCData.CS
         /// minus this one.
         /// </summary>
         private DataTable dtYesToday_FLOW = new DataTable();//昨天的流量表
+        /// <summary>
+        /// The day the two baseline tables were loaded for; once the date moves past it they are
+        /// saved and loaded again.
+        /// </summary>
+        private DateTime FlowDay;
         private bool WriteDateTimeFlag;//更新时间标志
         private bool SaveFlag;
         /// <summary>
@@ -191,10 +196,9 @@ namespace ConsoleGetPLCData.CS
                                     if (strgj != "")
                                     {
                                         // Formula: 1615.7238 × SSL × Gr / gj, formatted with
-                                        // "#.#". For example, SSL 2, Gr 3, gj 4 gives 2423.5857,
-                                        // shown as "2423.6". A result of 0 formats as an empty
-                                        // string.
-                                        obj1["SSGKLL"] = (1615.7238 * Convert.ToSingle(ac) * Convert.ToSingle(strGr) / Convert.ToSingle(strgj)).ToString("#.#");
+                                        // "0.#". For example, SSL 2, Gr 3, gj 4 gives 2423.5857,
+                                        // shown as "2423.6". A result of 0 shows "0".
+                                        obj1["SSGKLL"] = (1615.7238 * Convert.ToSingle(ac) * Convert.ToSingle(strGr) / Convert.ToSingle(strgj)).ToString("0.#");
                                     }
                                     // Non-pulse meters get the single-argument flag check on CY
                                     // instead of the limit comparison.
@@ -273,7 +277,7 @@ namespace ConsoleGetPLCData.CS
         /// <summary>
         /// Reads the four clock registers from address 16. Each is formatted as 4 hex digits, so
         /// BCD words read back as decimal digits. For example, 0x2024, 0x0307, 0x1530, 0x0045 give
-        /// "2024-03-07 15:30:0045". The seconds part keeps all four digits.
+        /// "2024-03-07 15:30:45". The seconds word's high byte is 00 and is left out.
         /// </summary>
         private string getPLCDateTime()
         {
@@ -284,7 +288,7 @@ namespace ConsoleGetPLCData.CS
             string s3 = DateTimeByPLC[2].ToString("x4");
             string s4 = DateTimeByPLC[3].ToString("x4");
 
-            DateTimeStr = s1 + "-" + s2.Substring(0, 2) + "-" + s2.Substring(2, 2) + " " + s3.Substring(0, 2) + ":" + s3.Substring(2, 2) + ":" + s4;
+            DateTimeStr = s1 + "-" + s2.Substring(0, 2) + "-" + s2.Substring(2, 2) + " " + s3.Substring(0, 2) + ":" + s3.Substring(2, 2) + ":" + s4.Substring(2, 2);
             return DateTimeStr;
         }
 
@@ -389,6 +393,10 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int bytesRead = handler.EndReceive(ar);
+                state.receiving = 0;
+                // Nothing read: the unit closed the connection, which the polling loop then closes.
+                if (bytesRead == 0)
+                    return;
                 int lrc = state.buffer[2];
 
                 #region ReadTime
@@ -569,7 +577,7 @@ namespace ConsoleGetPLCData.CS
                                 // Formula: SSL × T(K) × 0.101325 × 0.998 / 293.15 / YL / 24. For
                                 // example, SSL 2400, WD 20 °C, YL 0.5 gives 2400 × 293.15 ×
                                 // 0.10112 / 293.15 / 0.5 / 24 ≈ 20.22, shown as "20.2".
-                                dr["SSGKLL"] = (ssll * temp * 0.101325 * 0.998 / 293.15 / Yl / 24.0).ToString("#.#");
+                                dr["SSGKLL"] = (ssll * temp * 0.101325 * 0.998 / 293.15 / Yl / 24.0).ToString("0.#");
                             }
                             else
                                 dr["SSGKLL"] = 0;
@@ -593,9 +601,9 @@ namespace ConsoleGetPLCData.CS
                 #endregion
 
                 // Rearms the receive on the same buffer. Any exception earlier in the method skips
-                // this, but the polling loop in AcceptCallback issues its own BeginReceive after
-                // every request.
-                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_PLC), state);
+                // this, and the polling loop in AcceptCallback then posts one after its next
+                // request.
+                state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
 
             }
             catch (Exception ex)
@@ -612,19 +620,20 @@ namespace ConsoleGetPLCData.CS
 
         /// <summary>
         /// Reloads the two baseline tables. "Today" is the row dated yesterday and "yesterday" is
-        /// the row dated two days back, both ordered by JLD_ID. ToShortDateString must produce
-        /// yyyy-MM-dd to match the to_date mask, so this depends on the machine's culture.
+        /// the row dated two days back, both ordered by JLD_ID. The dates are written as
+        /// yyyy-MM-dd to match the to_date mask.
         /// </summary>
         private void readTodayYesTerdayQL()
         {
 
             DateTime date1 = DateTime.Now.AddDays(-1);
             date1 = DateTime.Parse(date1.ToString("yyyy-MM-dd"));
+            FlowDay = date1.AddDays(1);
 
-            string strSQl = SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + SqlText(Station.ZCID) + "' and  RTIME=to_date('" + date1.ToShortDateString() + "', 'yyyy-mm-dd') order by JLD_ID";
+            string strSQl = SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + SqlText(Station.ZCID) + "' and  RTIME=to_date('" + date1.ToString("yyyy-MM-dd") + "', 'yyyy-mm-dd') order by JLD_ID";
             dtToday_Flow = OracleLink.ExecuteDataTable(strSQl, "DTJK", "");
 
-            strSQl = SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + SqlText(Station.ZCID) + "' and  RTIME=to_date('" + date1.AddDays(-1).ToShortDateString() + "', 'yyyy-mm-dd') order by JLD_ID";
+            strSQl = SQL_Strings.strSQL_Read_Today_YesterDay_Flow + " where STATION_ID='" + SqlText(Station.ZCID) + "' and  RTIME=to_date('" + date1.AddDays(-1).ToString("yyyy-MM-dd") + "', 'yyyy-mm-dd') order by JLD_ID";
             dtYesToday_FLOW = OracleLink.ExecuteDataTable(strSQl, "DTJK", "");
         }
 
@@ -654,6 +663,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int bytesRead = handler.EndReceive(ar);
+                state.receiving = 0;
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 // Requires at least 3 bytes so buffer[2] is valid, and an index inside both
@@ -677,7 +687,7 @@ namespace ConsoleGetPLCData.CS
                     ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[Index0X03]["Gr"] = ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["SYL"];
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["SYL"] = "";
                     ProgramGetData.strAppend("后\t" + DateTime.Now + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]), Station.ZCName);
-                    handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_WZFX), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_WZFX));
                 }
 
                 #region 初始化当日流量数
@@ -743,6 +753,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int bytesRead = handler.EndReceive(ar);
+                state.receiving = 0;
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 if (!IsReplyRowInRange(bytesRead, Index0X03))
@@ -761,7 +772,7 @@ namespace ConsoleGetPLCData.CS
                     ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[Index0X03]["Gr"] = ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["SYL"];
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["SYL"] = "";
                     ProgramGetData.strAppend("后\t" + DateTime.Now + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]), Station.ZCName);
-                    handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_PG), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_PG));
                 }
 
                 #region 初始化当日流量数
@@ -817,6 +828,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int bytesRead = handler.EndReceive(ar);
+                state.receiving = 0;
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 if (!IsReplyRowInRange(bytesRead, Index0X03))
@@ -834,7 +846,7 @@ namespace ConsoleGetPLCData.CS
                     ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[Index0X03]["Gr"] = ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["SYL"];
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["SYL"] = "";
                     ProgramGetData.strAppend("后\t" + DateTime.Now + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]), Station.ZCName);
-                    handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_CSB), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_CSB));
                 }
 
                 #region 初始化当日流量数
@@ -906,6 +918,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int bytesRead = handler.EndReceive(ar);
+                state.receiving = 0;
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 if (!IsReplyRowInRange(bytesRead, Index0X03))
@@ -915,7 +928,7 @@ namespace ConsoleGetPLCData.CS
                     ProgramGetData.strAppend("前\t" + DateTime.Now + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]), Station.ZCName);
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03].ItemArray = TranData.GetDataTran_GPRS(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03], state.buffer, Station.MeterTYPE).ItemArray;
                     ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]["JLD_NAME"] = ProgramGetData.dsPparameter.Tables[Station.ZCID].Rows[Index0X03]["JLD_NAME"];
-                    handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_103), state);
+                    state.BeginReceive(new AsyncCallback(ReadCallback_103));
                     ProgramGetData.strAppend("后\t" + DateTime.Now + "\t" + strPrint(ProgramGetData.dsJLDataRealTime.Tables[Station.ZCID].Rows[Index0X03]), Station.ZCName);
                 }
             }
@@ -925,23 +938,23 @@ namespace ConsoleGetPLCData.CS
         }
 
         /// <summary>
-        /// The reply data starts at offset 3. Each word is rebuilt with the byte at the higher
-        /// offset printed first, then formatted like the register overload: "YYYY-MM-DD
-        /// hh:mm:ssss".
+        /// The reply data starts at offset 3. Each word is rebuilt with its high byte, at the lower
+        /// offset, printed first, then formatted like the register overload: "YYYY-MM-DD
+        /// hh:mm:ss".
         /// </summary>
         private string getPLCDateTime(byte[] plc_DateTime)
         {
             string[] timeTemp = new string[4];
-            timeTemp[0] = plc_DateTime[4].ToString("X2") + plc_DateTime[3].ToString("X2");
-            timeTemp[1] = plc_DateTime[6].ToString("X2") + plc_DateTime[5].ToString("X2");
-            timeTemp[2] = plc_DateTime[8].ToString("X2") + plc_DateTime[7].ToString("X2");
-            timeTemp[3] = plc_DateTime[10].ToString("X2") + plc_DateTime[9].ToString("X2");
+            timeTemp[0] = plc_DateTime[3].ToString("X2") + plc_DateTime[4].ToString("X2");
+            timeTemp[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2");
+            timeTemp[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2");
+            timeTemp[3] = plc_DateTime[9].ToString("X2") + plc_DateTime[10].ToString("X2");
             string s1 = timeTemp[0];
             string s2 = timeTemp[1];
             string s3 = timeTemp[2];
             string s4 = timeTemp[3];
             string DateTimeStr;
-            DateTimeStr = s1 + "-" + s2.Substring(0, 2) + "-" + s2.Substring(2, 2) + " " + s3.Substring(0, 2) + ":" + s3.Substring(2, 2) + ":" + s4;
+            DateTimeStr = s1 + "-" + s2.Substring(0, 2) + "-" + s2.Substring(2, 2) + " " + s3.Substring(0, 2) + ":" + s3.Substring(2, 2) + ":" + s4.Substring(2, 2);
             return DateTimeStr;
         }
         #endregion
@@ -955,10 +968,11 @@ namespace ConsoleGetPLCData.CS
         {
 
             // Binds to Station.ip and Station.port, then returns. Bind errors, such as a port
-            // already in use, are only logged, and the station is not polled.
+            // already in use, are only logged, the socket is closed, and the station is not polled.
+            Socket socListen = null;
             try
             {
-                Socket socListen = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socListen = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPAddress ipAddr = IPAddress.Parse(Station.ip);
                 IPEndPoint ipEnd = new IPEndPoint(ipAddr, Station.port);
                 socListen.Bind(ipEnd);
@@ -970,6 +984,8 @@ namespace ConsoleGetPLCData.CS
             }
             catch (Exception ex)
             {
+                if (socListen != null)
+                    socListen.Close();
                 ProgramGetData.strAppend(System.DateTime.Now.ToString() + "------" + Station.ZCName + ex.Message);
             }
 
@@ -981,8 +997,8 @@ namespace ConsoleGetPLCData.CS
         /// <param name="o"></param>
         private void Listen(object o)
         {
-            // BeginAccept is issued once, so each listening socket accepts a single connection.
-            // AcceptCallback then occupies that callback thread for good.
+            // BeginAccept is issued here for the first connection. AcceptCallback occupies that
+            // callback thread until the connection drops, then issues the next BeginAccept.
             Socket socketListen = o as Socket;
             try
             {
@@ -1059,7 +1075,11 @@ namespace ConsoleGetPLCData.CS
                     switch (Station.MeterTYPE)
                     {
                         case "0":
+                            // The clock is asked for first; ReadCallback_PLC takes its 8-byte reply.
                             writebuffer = TranData.Modbus_ReadData(1, 0x03, 16, 4);
+                            handler.Send(writebuffer);
+                            state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
+                            Thread.Sleep(1000);
                             // The loop variable jumps to the last point of each batch, and the
                             // for's i++ moves it to the next batch start. For example, i = 1 reads
                             // 40 registers from 420 (points 1–2), is set to 2, and continues at 3.
@@ -1095,7 +1115,7 @@ namespace ConsoleGetPLCData.CS
                                     i = 20;
                                 }
                                 handler.Send(writebuffer);
-                                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_PLC), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_PLC));
                                 Thread.Sleep(1000);
                             }
                             break;
@@ -1110,13 +1130,13 @@ namespace ConsoleGetPLCData.CS
                                 //向GPRS外挂通知需要读取GPRS侧的数据
                                 handler.Send(writebuffer);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_PG), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_PG));
 
                                 #region 是否保存昨日数据到历史数据表
-                                // Daily save trigger. It fires only if this check happens to run
-                                // during 00:00:10. SaveFlag can also be set by the callbacks when
-                                // a new baseline row is added.
-                                if (DateTime.Now.Hour == 0 & DateTime.Now.Minute == 0 & DateTime.Now.Second == 10)
+                                // Daily save trigger. It fires on the first check after the date
+                                // has moved past the day the baselines were loaded for. SaveFlag
+                                // can also be set by the callbacks when a new baseline row is added.
+                                if (DateTime.Today != FlowDay)
                                 {
                                     SaveFlag = true;
                                 }
@@ -1140,7 +1160,7 @@ namespace ConsoleGetPLCData.CS
                                 //向GPRS外挂通知需要读取GPRS侧的数据
                                 handler.Send(writebuffer);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_103), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_103));
 
                             }
                             break;
@@ -1157,7 +1177,7 @@ namespace ConsoleGetPLCData.CS
                                 // Type "4" waits 2 s before rearming, where the other types wait 1
                                 // s.
                                 Thread.Sleep(2000);
-                                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_CSB), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_CSB));
                             }
                             break;
                         case "5":
@@ -1169,10 +1189,10 @@ namespace ConsoleGetPLCData.CS
                                 //向GPRS外挂通知需要读取GPRS侧的数据
                                 handler.Send(writebuffer);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_WZFX), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_WZFX));
 
                                 #region 是否保存昨日数据到历史数据表
-                                if (DateTime.Now.Hour == 0 & DateTime.Now.Minute == 0 & DateTime.Now.Second == 10)
+                                if (DateTime.Today != FlowDay)
                                 {
                                     SaveFlag = true;
                                 }
@@ -1195,7 +1215,7 @@ namespace ConsoleGetPLCData.CS
                                 //向GPRS外挂通知需要读取GPRS侧的数据
                                 handler.Send(writebuffer);
                                 Thread.Sleep(1000);
-                                handler.BeginReceive(state.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback_103), state);
+                                state.BeginReceive(new AsyncCallback(ReadCallback_103));
 
 
                             }
@@ -1207,6 +1227,13 @@ namespace ConsoleGetPLCData.CS
                 }
                 catch (Exception)
                 {
+                    // The unit dropped the connection: close it and wait for it to connect again.
+                    if (!handler.Connected)
+                    {
+                        handler.Close();
+                        listener.BeginAccept(AcceptCallback, listener);
+                        return;
+                    }
                 }
 
                 //调整读取时间
@@ -1214,8 +1241,8 @@ namespace ConsoleGetPLCData.CS
                 { Thread.Sleep(2000); }
                 else
                 {
-                    // After more than 5 rounds the counter is held at 5, and each pause uses the
-                    // station's readDiffTime. Before that the pause is a fixed 3 s.
+                    // After more than 5 rounds of this station the counter is held at 5, and each
+                    // pause uses the station's readDiffTime. Before that the pause is a fixed 3 s.
                     if (intTimes > 5)
                     {
                         intTimes = 5;
