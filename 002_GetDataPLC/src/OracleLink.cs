@@ -11,15 +11,15 @@ namespace GetData_PLC
         private static string strCon_jlxt = "data source=orcl;user id=cxc;password=<password>";
         private static string strCon_Dtjk = "data source=TRQSCADA;user id=dtjk;password=<password>";
         /// <summary>
-        /// strErr is passed by value, so the error text set below never reaches the caller; a
-        /// failed save is silent.
+        /// A failed save throws, with the error text as its message, so the caller knows the rows
+        /// were not stored.
         /// </summary>
         public static void SaveDataTable(string sql, System.Data.DataTable _TempTable, string strDataBaseName, string strErr)
         {
             OracleCommand command = null;
             string strCon = "";
             // Any name other than "JLXT" or "DTJK" leaves an empty connection string, and the
-            // failure is swallowed by the catch.
+            // save fails.
             if (strDataBaseName == "JLXT")
 				strCon = strCon_jlxt;
 			if (strDataBaseName == "DTJK")
@@ -41,6 +41,7 @@ namespace GetData_PLC
             catch (Exception e)
             {
                 strErr = " oracle保存表格错误！" + e.Message;
+                throw new Exception(strErr, e);
             }
         }
         public static string getStationName(string strID) 
@@ -49,9 +50,8 @@ namespace GetData_PLC
 			// Single quotes are doubled so the id stays inside the string literal; a null id
 			// searches for ''.
 			tmp_dt = OracleLink.ExecuteDataTable("select * from SYS_ORGANISE where ORG_ID='" + (strID ?? "").Replace("'", "''") + "'", "JLXT", "");
-			// ExecuteDataTable returns null on a query error, so this line then throws
-			// NullReferenceException instead of returning "".
-			if (tmp_dt.Rows.Count > 0)
+			// ExecuteDataTable returns null on a query error, which gives "" as no match does.
+			if (tmp_dt != null && tmp_dt.Rows.Count > 0)
 			{                             
 				return tmp_dt.Rows[0]["ORG_NAME"].ToString();
 			}                                                                                              
@@ -61,13 +61,13 @@ namespace GetData_PLC
 			}          
 		}
 		/// <summary>
-		/// strDeptID is left unchanged when no row matches.
+		/// strDeptID is left unchanged when no row matches or the query fails.
 		/// </summary>
 		public static string getStationName(string strID,ref string strDeptID )
 		{
             DataTable tmp_dt = new DataTable();
 			tmp_dt = OracleLink.ExecuteDataTable("select * from SYS_ORGANISE where ORG_ID='" + (strID ?? "").Replace("'", "''") + "'", "JLXT", "");
-			if (tmp_dt.Rows.Count > 0)
+			if (tmp_dt != null && tmp_dt.Rows.Count > 0)
 			{
                 strDeptID = tmp_dt.Rows[0]["PARENT_ORG_ID"].ToString();
 				return tmp_dt.Rows[0]["ORG_NAME"].ToString();
@@ -81,7 +81,7 @@ namespace GetData_PLC
 		{
             DataTable tmp_dt = new DataTable();
             tmp_dt = OracleLink.ExecuteDataTable("select * from SYS_ORGANISE where ORG_ID='" + (strID ?? "").Replace("'", "''") + "'", "JLXT", "");
-            if (tmp_dt.Rows.Count > 0)
+            if (tmp_dt != null && tmp_dt.Rows.Count > 0)
             {
                 return tmp_dt.Rows[0]["PARENT_ORG_ID"].ToString();
             }

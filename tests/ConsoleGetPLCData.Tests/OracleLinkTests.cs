@@ -76,7 +76,7 @@ namespace ConsoleGetPLCData.Tests
             DataTable table = new DataTable();
             table.Columns.Add("x");
             table.Rows.Add("1");
-            OracleLink.SaveDataTable("select * from no_such_table", table, "JLXT", "");
+            Assert.Contains("oracle保存表格错误", Assert.ThrowsAny<Exception>(() => OracleLink.SaveDataTable("select * from no_such_table", table, "JLXT", "")).Message);
         }
 
         [Fact]
