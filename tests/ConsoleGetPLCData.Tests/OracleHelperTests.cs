@@ -66,9 +66,22 @@ namespace ConsoleGetPLCData.Tests
         public void FailuresSurfaceAsEachHelperSays()
         {
             Assert.Null(OracleHelper.ExecuteDataTable("select * from no_such_table"));
-            Assert.Throws<InvalidOperationException>(() => OracleHelper.DataAdapter("delete from clsbtz where 1 = 0", OracleHelper.SDACmd.delete, "DT"));
-            Assert.Throws<NullReferenceException>(() => OracleHelper.ExecNonQuery("select 1 from clsbtz where 1 = 0", true));
             Assert.ThrowsAny<Exception>(() => OracleHelper.ExecuteNonQuery("update no_such_table set x = 1"));
+            DataTable table = new DataTable();
+            table.Columns.Add("x");
+            table.Rows.Add("1");
+            Assert.ThrowsAny<Exception>(() => OracleHelper.SaveDataTable("select * from no_such_table", table));
+        }
+
+        [Fact]
+        public void StatementsRunThroughTheAdapterAndTheScalarHelper()
+        {
+            AddMeters("T13-");
+            Assert.Empty(OracleHelper.DataAdapter("delete from clsbtz where 序号 = :xh", OracleHelper.SDACmd.delete, "DT", new OracleParameter("xh", "T13-2")).Tables);
+            Assert.Equal(0, OracleHelper.ExecNonQuery("insert into clsbtz (序号) values ('T13-3')", true));
+            DataTable left = OracleHelper.ExecuteDataTable("select 序号 from clsbtz where 序号 like 'T13-%' order by 序号");
+            Assert.Equal(new object[] { "T13-1", "T13-3" }, new[] { left.Rows[0][0], left.Rows[1][0] });
+            Assert.Equal(2, left.Rows.Count);
         }
 
         [Fact]

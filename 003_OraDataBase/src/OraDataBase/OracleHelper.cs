@@ -111,10 +111,15 @@ namespace OraDataBase
                     break;
             }
             DataSet ds = new DataSet();
-            // Fill always runs the SelectCommand. When command is insert, update or delete,
-            // SelectCommand is left unset and Fill throws InvalidOperationException, so only
-            // select gives a result.
-            da.Fill(ds, tabName);
+            // Fill runs the SelectCommand. An insert, update or delete is run as a statement, and
+            // the DataSet comes back empty.
+            if (command == SDACmd.select)
+                da.Fill(ds, tabName);
+            else
+            {
+                conn.Open();
+                sqlCommand.ExecuteNonQuery();
+            }
             conn.Close();
             return ds;
 
@@ -143,10 +148,18 @@ namespace OraDataBase
             }
             conn.Open();
             // CommandBehavior.CloseConnection ties the connection's life to the reader: the caller
-            // must close or dispose the returned reader, or the connection stays open, because
-            // nothing else here ever closes it.
-            OracleDataReader dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-            return dr;
+            // must close or dispose the returned reader, or the connection stays open. When the
+            // query fails, the connection is closed here.
+            try
+            {
+                OracleDataReader dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                return dr;
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
         }
         /// <summary>
         /// 执行nonquery
@@ -222,11 +235,13 @@ namespace OraDataBase
                 cmd.Connection = conn;
                 cmd.CommandText = sqlcmd;
                 conn.Open();
-                // ExecuteScalar returns the first column of the first row. If the statement yields
-                // no row, it returns null and ToString throws. A text value that is not a whole
-                // number, such as "12.5", makes ToInt32 throw a FormatException. The ifis flag is
-                // never read; it only sets this overload apart from the void one.
-                myID = Convert.ToInt32(cmd.ExecuteScalar().ToString());
+                // ExecuteScalar returns the first column of the first row, such as the ID that an
+                // insert ... returning gives back. A plain insert yields no row and gives 0. A text
+                // value that is not a whole number, such as "12.5", makes ToInt32 throw a
+                // FormatException. The ifis flag is never read; it only sets this overload apart
+                // from the void one.
+                object scalar = cmd.ExecuteScalar();
+                myID = scalar == null ? 0 : Convert.ToInt32(scalar.ToString());
                 conn.Close();
                 return myID;
             }
@@ -561,15 +576,14 @@ namespace OraDataBase
                     OracleCommandBuilder builder = new OracleCommandBuilder(adapter);
 
                     // Update writes only rows whose RowState is Added, Modified or Deleted, and it
-                    // accepts their changes on success. Any exception is swallowed by the empty
-                    // catch below, so the caller gets no sign of a failed save.
+                    // accepts their changes on success. A failed save throws to the caller.
                     adapter.Update(_TempTable);
                    
                 }
             }
             catch (Exception)
             {
-            
+                throw;
             }
         }
       

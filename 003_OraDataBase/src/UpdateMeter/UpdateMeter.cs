@@ -97,12 +97,11 @@ namespace UpdateMeter
                 // Matches against the register snapshot loaded once at startup, limited to EJ0010
                 // rows. The snapshot is not reloaded after these deletes, so the update loop below
                 // still sees rows deleted here.
-                DataRow[] dr_ListYT = ZYYT_List.Select("f_ejdw='EJ0010' and f_ccbh='" + CXC_ListNoZY.Rows[i]["出厂编号"] + "'");
+                DataRow[] dr_ListYT = ZYYT_List.Select("f_ejdw='EJ0010' and f_ccbh='" + SqlText(CXC_ListNoZY.Rows[i]["出厂编号"]) + "'");
                 if (dr_ListYT.Length > 0)
                 {
                     // Deletes every register row for this factory number under EJ0010, not just
-                    // one. The number is escaped here, but the Select filter above uses it as it
-                    // stands.
+                    // one. The number is escaped here as in the Select filter above.
                     string sql = "delete from JL_QJ_JLQJ where f_ccbh='" + SqlText(CXC_ListNoZY.Rows[i]["出厂编号"]) + "' and f_ejdw='EJ0010'";
                     OracleHelper.ExecNonQueryJu(sql, new OracleParameter[0]);
                     Console.WriteLine("删除！" + deleteNum + "条记录！");
@@ -113,7 +112,7 @@ namespace UpdateMeter
             for (int j = 0; j < CXC_List.Rows.Count; j++)
             {
                 bool Error_flag = false;
-                DataRow[] dr_ListYT = ZYYT_List.Select("f_ejdw='EJ0010' and f_ccbh='" + CXC_List.Rows[j]["出厂编号"] + "'");
+                DataRow[] dr_ListYT = ZYYT_List.Select("f_ejdw='EJ0010' and f_ccbh='" + SqlText(CXC_List.Rows[j]["出厂编号"]) + "'");
                 DataRow[] dr_GLDW;
                 // Set before the row is copied into either log, so the logs show EJ0010.
                 CXC_List.Rows[j]["二级单位"] = "EJ0010";
@@ -387,41 +386,40 @@ namespace UpdateMeter
                 }// 使用范围（是：1；否NULL）
                 try
                 {
-                    // This is an else-if chain, so only the first of these flags holding "是" is
-                    // converted to "1". Any later flag that also holds "是" is written as "是".
+                    // Each of these flags holding "是" is converted to "1".
                     if (CXC_List.Rows[j]["标准器"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["标准器"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["安全防护"].ToString() == "是")
+                    if (CXC_List.Rows[j]["安全防护"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["安全防护"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["环境监测"].ToString() == "是")
+                    if (CXC_List.Rows[j]["环境监测"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["环境监测"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["贸易结算"].ToString() == "是")
+                    if (CXC_List.Rows[j]["贸易结算"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["贸易结算"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["质量检测"].ToString() == "是")
+                    if (CXC_List.Rows[j]["质量检测"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["质量检测"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["耗能计量"].ToString() == "是")
+                    if (CXC_List.Rows[j]["耗能计量"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["耗能计量"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["产能计量"].ToString() == "是")
+                    if (CXC_List.Rows[j]["产能计量"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["产能计量"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["医疗卫生"].ToString() == "是")
+                    if (CXC_List.Rows[j]["医疗卫生"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["医疗卫生"] = "1";
                     }
-                    else if (CXC_List.Rows[j]["工艺控制"].ToString() == "是")
+                    if (CXC_List.Rows[j]["工艺控制"].ToString() == "是")
                     {
                         CXC_List.Rows[j]["工艺控制"] = "1";
                     }
@@ -529,7 +527,7 @@ namespace UpdateMeter
                     sql_code += ",'" + SqlText(CXC_List.Rows[j]["检定单位"]) + "','" + SqlText(CXC_List.Rows[j]["调休情况"]) + "','" + SqlText(CXC_List.Rows[j]["证书编号"]) + "','" + SqlText(CXC_List.Rows[j]["状态"]) + "','',''";
                     sql_code += ",'" + SqlText(CXC_List.Rows[j]["标准器"]) + "','" + SqlText(CXC_List.Rows[j]["安全防护"]) + "','" + SqlText(CXC_List.Rows[j]["环境监测"]) + "','" + SqlText(CXC_List.Rows[j]["贸易结算"]) + "','" + SqlText(CXC_List.Rows[j]["工艺控制"]) + "'";
                     sql_code += ",'" + SqlText(CXC_List.Rows[j]["质量检测"]) + "','" + SqlText(CXC_List.Rows[j]["耗能计量"]) + "','" + SqlText(CXC_List.Rows[j]["产能计量"]) + "','" + SqlText(CXC_List.Rows[j]["检定类别"]) + "','" + SqlText(CXC_List.Rows[j]["管理类别"]) + "'";
-                    sql_code += ",'" + SqlText(CXC_List.Rows[j]["检定费用"]) + "','20140530','0','" + SqlText(CXC_List.Rows[j]["制造厂家"]) + "','','" + SqlText(CXC_List.Rows[j]["检定日期1"]) + "'";
+                    sql_code += ",'" + SqlText(CXC_List.Rows[j]["检定费用"]) + "','" + SqlText(CXC_List.Rows[j]["填报日期1"]) + "','0','" + SqlText(CXC_List.Rows[j]["制造厂家"]) + "','','" + SqlText(CXC_List.Rows[j]["检定日期1"]) + "'";
                     sql_code += ",'" + SqlText(CXC_List.Rows[j]["集输站场"]) + "','" + SqlText(CXC_List.Rows[j]["使用存放地点"]) + "','" + SqlText(CXC_List.Rows[j]["测量参数"]) + "','" + SqlText(CXC_List.Rows[j]["变化范围"]) + "','','" + SqlText(CXC_List.Rows[j]["启用日期1"]) + "'";
                     sql_code += ",'" + SqlText(CXC_List.Rows[j]["检定结果"]) + "','" + SqlText(CXC_List.Rows[j]["具体耗能"]) + "','','" + SqlText(CXC_List.Rows[j]["确认日期1"]) + "','','0')";
                     // The counter is raised before the statement runs. If ExecuteNonQuery100
@@ -646,7 +644,7 @@ namespace UpdateMeter
         /// </summary>
         protected bool IsEqual(DataRow dr_AfterCode, DataTable ZYYT, string ccbh)
         {
-            DataRow[] dr_BeforeCode = ZYYT.Select("F_CCBH='" + ccbh + "' and F_EJDW='EJ0010'");
+            DataRow[] dr_BeforeCode = ZYYT.Select("F_CCBH='" + SqlText(ccbh) + "' and F_EJDW='EJ0010'");
             if (!dr_AfterCode["管理单位"].ToString().Equals(dr_BeforeCode[0]["F_SJDW"].ToString())) { { return true; } }
             if (!dr_AfterCode["设备类别"].ToString().Equals(dr_BeforeCode[0]["F_LB"].ToString())) { { return true; } }
             if (!dr_AfterCode["应配准确等要求"].ToString().ToString().Equals(dr_BeforeCode[0]["F_ZQDDJYQ"].ToString())) { { return true; } }
