@@ -285,8 +285,7 @@ namespace ConsoleGetPLCData
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
-                state.receiving = 0;
+                int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
                 int revDataLength = state.buffer[2];//获取数据长度
 
                 #region 保存采集到的回复数据
@@ -334,8 +333,7 @@ namespace ConsoleGetPLCData
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的威尔父数据放到byte数组当中
-                state.receiving = 0;
+                int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的威尔父数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 // The reply's first byte is the Modbus slave address; requests use jldID + 1 as
@@ -440,8 +438,7 @@ namespace ConsoleGetPLCData
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
-                state.receiving = 0;
+                int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 int jldID = state.buffer[0] - 1;//获取计量点ice
@@ -528,8 +525,7 @@ namespace ConsoleGetPLCData
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
-                state.receiving = 0;
+                int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 int jldID = state.buffer[0] - 1;//获取计量点ice
@@ -614,8 +610,7 @@ namespace ConsoleGetPLCData
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int readByteCount = handler.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
-                state.receiving = 0;
+                int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
                 int jldID = state.buffer[0] - 1;//获取计量点ice

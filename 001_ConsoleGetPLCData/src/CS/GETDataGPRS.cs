@@ -718,8 +718,7 @@ namespace ConsoleGetPLCData.CS
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
-                int bytesRead = client.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
 
                 #region 读取PLC时间
@@ -964,8 +963,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
 
-                int bytesRead = client.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -1051,8 +1049,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
 
-                int bytesRead = client.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -1137,8 +1134,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
 
-                int bytesRead = client.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 
@@ -1232,8 +1228,7 @@ namespace ConsoleGetPLCData.CS
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
 
-                int bytesRead = client.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
                 int jldid = state.buffer[0] - 1;
 

@@ -346,17 +346,26 @@ namespace ConsoleGetPLCData.CS
         // 接收数据的字符串．
         public StringBuilder sb = new StringBuilder();
         // 1 while a receive is waiting on the buffer.
-        public int receiving = 0;
+        private int receiving = 0;
 
         /// <summary>
         /// Posts a receive into the buffer unless one is already waiting, so the polling loop and
-        /// the reply callbacks never have two receives sharing it. A callback sets receiving back
-        /// to 0 once it has ended its receive.
+        /// the reply callbacks never have two receives sharing it.
         /// </summary>
         public void BeginReceive(AsyncCallback callback)
         {
             if (Interlocked.CompareExchange(ref receiving, 1, 0) == 0)
                 workSocket.BeginReceive(buffer, 0, BufferSize, SocketFlags.None, callback, this);
+        }
+
+        /// <summary>
+        /// Ends the waiting receive and returns the bytes read; the next BeginReceive may post again.
+        /// </summary>
+        public int EndReceive(IAsyncResult ar)
+        {
+            int bytesRead = workSocket.EndReceive(ar);
+            receiving = 0;
+            return bytesRead;
         }
     }
 }

@@ -392,8 +392,7 @@ namespace ConsoleGetPLCData.CS
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int bytesRead = handler.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 // Nothing read: the unit closed the connection, which the polling loop then closes.
                 if (bytesRead == 0)
                     return;
@@ -662,8 +661,7 @@ namespace ConsoleGetPLCData.CS
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int bytesRead = handler.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 // Requires at least 3 bytes so buffer[2] is valid, and an index inside both
@@ -752,8 +750,7 @@ namespace ConsoleGetPLCData.CS
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int bytesRead = handler.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 if (!IsReplyRowInRange(bytesRead, Index0X03))
@@ -827,8 +824,7 @@ namespace ConsoleGetPLCData.CS
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int bytesRead = handler.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 if (!IsReplyRowInRange(bytesRead, Index0X03))
@@ -917,8 +913,7 @@ namespace ConsoleGetPLCData.CS
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
-                int bytesRead = handler.EndReceive(ar);
-                state.receiving = 0;
+                int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
                 if (!IsReplyRowInRange(bytesRead, Index0X03))
