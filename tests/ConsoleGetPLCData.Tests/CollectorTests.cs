@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ConsoleGetPLCData.Tests
 {
-    /// <summary>Jobs 1 to 5: one run of the collector against the stand-ins (see CollectorRun).</summary>
+    /// <summary>One run of the collector against the stand-ins (see CollectorRun).</summary>
     public class CollectorTests : IClassFixture<CollectorRun>
     {
         private readonly CollectorRun run;

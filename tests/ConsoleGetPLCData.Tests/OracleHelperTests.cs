@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ConsoleGetPLCData.Tests
 {
-    /// <summary>Jobs 11 and 12: OraDataBase's OracleHelper against METERDB and orcl on the database stand-in.</summary>
+    /// <summary>OraDataBase's OracleHelper against METERDB and orcl on the database stand-in.</summary>
     public class OracleHelperTests
     {
         private static IDataParameter[] Status(string zt)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ConsoleGetPLCData.Tests
 {
-    /// <summary>Job 10: GetData_PLC's OracleLink against JLXT and DTJK on the database stand-in.</summary>
+    /// <summary>GetData_PLC's OracleLink against JLXT and DTJK on the database stand-in.</summary>
     public class OracleLinkTests
     {
         private static DataRow AddStation(DataTable table, string id, string name, string parent)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ConsoleGetPLCData.Tests
 {
-    /// <summary>The register decoder against ../shared/register-map.md.</summary>
+    /// <summary>The register decoder against the register layout in TranData's comments.</summary>
     public class TranDataTests
     {
         private static readonly string[] LiveColumns = { "ID", "RTIME", "JLD_NAME", "WD", "YL", "CY", "SSL", "JRL", "ZRL", "LJL", "BYL", "SYL", "JRSJ", "ZRSJ", "YBZT", "SSGKLL", "JLD_ID", "LinkStatu" };

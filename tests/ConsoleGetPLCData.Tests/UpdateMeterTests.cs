@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ConsoleGetPLCData.Tests
 {
-    /// <summary>Job 9: UpdateMeter run as a user runs it, against the sample registers (stubs/db/sample_*.sql).</summary>
+    /// <summary>UpdateMeter run as a user runs it, against the sample registers (stubs/db/sample_*.sql).</summary>
     public class UpdateMeterTests
     {
         private static void AddRegisterRow(string guid, string djbh, string ccbh, string zsbh)
