@@ -710,13 +710,10 @@ namespace ConsoleGetPLCData
             strTime[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2");
             strTime[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2");
             strTime[3] = plc_DateTime[9].ToString("X2") + plc_DateTime[10].ToString("X2");
-            string str1 = strTime[0], str2 = strTime[1], str3 = strTime[2], str4 = strTime[3];
-            string strTempDateTime;
             // Substring(0,2)/(2,2) assume every part is exactly four hex characters, which X2 on
             // two bytes always gives.
-            strTempDateTime = str1 + "-" + str2.Substring(0, 2) + "-" + str2.Substring(2, 2)
-                + " " + str3.Substring(0, 2) + ":" + str3.Substring(2, 2) + ":" + str4.Substring(2, 2);
-            return strTempDateTime;
+            return strTime[0] + "-" + strTime[1].Substring(0, 2) + "-" + strTime[1].Substring(2, 2)
+                + " " + strTime[2].Substring(0, 2) + ":" + strTime[2].Substring(2, 2) + ":" + strTime[3].Substring(2, 2);
         }
     }
 }

@@ -198,7 +198,7 @@ namespace ConsoleGetPLCData
 
                 while (true)
                 {
-                    string PATH = strDataPath + "SsData.xml"; ;
+                    string PATH = strDataPath + "SsData.xml";
 
                     try
                     {

@@ -698,17 +698,17 @@ namespace ConsoleGetPLCData.CS
         private string getPLCDateTime(byte[] plc_DateTime)
         {
             string[] stemp = new string[4];
-            stemp[0] = plc_DateTime[3].ToString("X2") + plc_DateTime[4].ToString("X2"); ;
-            stemp[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2"); ;
-            stemp[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2"); ;
+            stemp[0] = plc_DateTime[3].ToString("X2") + plc_DateTime[4].ToString("X2");
+            stemp[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2");
+            stemp[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2");
             stemp[3] = plc_DateTime[9].ToString("X2") + plc_DateTime[10].ToString("X2");
 
             string year = stemp[0];
-            string mounth = stemp[1];
-            string day = stemp[2];
-            string end = stemp[3];
+            string monthDay = stemp[1];
+            string hourMinute = stemp[2];
+            string seconds = stemp[3];
 
-            string dateTime = year + "-" + mounth.Substring(0, 2) + "-" + mounth.Substring(2, 2) + " " + day.Substring(0, 2) + ":" + day.Substring(2, 2) + ":" + end.Substring(2, 2);
+            string dateTime = year + "-" + monthDay.Substring(0, 2) + "-" + monthDay.Substring(2, 2) + " " + hourMinute.Substring(0, 2) + ":" + hourMinute.Substring(2, 2) + ":" + seconds.Substring(2, 2);
 
             return dateTime;
         }
@@ -739,8 +739,7 @@ namespace ConsoleGetPLCData.CS
                 {
                     if (ReadLength == 40)
                     {
-                        DataRow[] temp = { drDataTemp[0] };
-                        dr1 = temp;
+                        dr1 = new DataRow[] { drDataTemp[0] };
                         drNew = TranData.GetDataTran_GPRS(dr1, state.buffer, Station.MeterTYPE);
                         drDataTemp[0].ItemArray = drNew[0].ItemArray;
 
@@ -752,8 +751,7 @@ namespace ConsoleGetPLCData.CS
 
                     if (ReadLength == 80)
                     {
-                        DataRow[] temp = { drDataTemp[1], drDataTemp[2] };
-                        dr1 = temp;
+                        dr1 = new DataRow[] { drDataTemp[1], drDataTemp[2] };
                         drNew = TranData.GetDataTran_GPRS(dr1, state.buffer, Station.MeterTYPE);
                         for (int i = 1; i < 3; i++)
                         {
@@ -767,8 +765,7 @@ namespace ConsoleGetPLCData.CS
 
                     if (ReadLength == 120)
                     {
-                        DataRow[] temp = { drDataTemp[3], drDataTemp[4], drDataTemp[5] };
-                        dr1 = temp;
+                        dr1 = new DataRow[] { drDataTemp[3], drDataTemp[4], drDataTemp[5] };
                         drNew = TranData.GetDataTran_GPRS(dr1, state.buffer, Station.MeterTYPE);
                         for (int i = 3; i < 6; i++)
                         {
@@ -782,8 +779,7 @@ namespace ConsoleGetPLCData.CS
 
                     if (ReadLength == 160)
                     {
-                        DataRow[] temp = { drDataTemp[6], drDataTemp[7], drDataTemp[8], drDataTemp[9] };
-                        dr1 = temp;
+                        dr1 = new DataRow[] { drDataTemp[6], drDataTemp[7], drDataTemp[8], drDataTemp[9] };
                         drNew = TranData.GetDataTran_GPRS(dr1, state.buffer, Station.MeterTYPE);
                         for (int i = 6; i < 10; i++)
                         {
@@ -797,8 +793,7 @@ namespace ConsoleGetPLCData.CS
 
                     if (ReadLength == 200)
                     {
-                        DataRow[] temp = { drDataTemp[10], drDataTemp[11], drDataTemp[12], drDataTemp[13], drDataTemp[14] };
-                        dr1 = temp;
+                        dr1 = new DataRow[] { drDataTemp[10], drDataTemp[11], drDataTemp[12], drDataTemp[13], drDataTemp[14] };
                         drNew = TranData.GetDataTran_GPRS(dr1, state.buffer, Station.MeterTYPE);
                         for (int i = 10; i < 15; i++)
                         {
@@ -812,8 +807,7 @@ namespace ConsoleGetPLCData.CS
 
                     if (ReadLength == 240)
                     {
-                        DataRow[] temp = { drDataTemp[15], drDataTemp[16], drDataTemp[17], drDataTemp[18], drDataTemp[19], drDataTemp[20] };
-                        dr1 = temp;
+                        dr1 = new DataRow[] { drDataTemp[15], drDataTemp[16], drDataTemp[17], drDataTemp[18], drDataTemp[19], drDataTemp[20] };
                         drNew = TranData.GetDataTran_GPRS(dr1, state.buffer, Station.MeterTYPE);
                         for (int i = 15; i < 21; i++)
                         {
@@ -856,7 +850,7 @@ namespace ConsoleGetPLCData.CS
                             #region  脉冲 写算法
                             if (dr["SSL"].ToString() != "")
                             {
-                                mdf_SSL = System.Convert.ToSingle(dr["SSL"].ToString()); ;       //瞬时量
+                                mdf_SSL = System.Convert.ToSingle(dr["SSL"].ToString());       //瞬时量
                             }
                             else
                             {
@@ -873,7 +867,7 @@ namespace ConsoleGetPLCData.CS
                             }
                             if (dr["YL"].ToString() != "" && dr["YL"].ToString() != "0")
                             {
-                                mdf_YL = System.Convert.ToSingle(dr["YL"].ToString()); ;         //压力
+                                mdf_YL = System.Convert.ToSingle(dr["YL"].ToString());         //压力
                                 //关于密度算法的api搞不进去  数值算的不是特别准确，只能二级近似 2013.12.9
                                 if (mdf_YL > 0.1 && mdf_YL < 0.5)
                                 {

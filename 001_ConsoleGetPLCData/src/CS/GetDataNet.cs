@@ -4,7 +4,6 @@ using Modbus.Device;
 using System.Net.Sockets;
 using System.Data;
 using System.Threading;
-using System.Net.Sockets;
 
 namespace ConsoleGetPLCData.CS
 {

@@ -246,10 +246,10 @@ namespace ConsoleGetPLCData.CS
                     // Registers 380–383 take the four BCD words from getTimeData: year, month/day,
                     // hour/minute, seconds. Registers 384 and 386 are then set to 1 after the time
                     // words.
-                    master.WriteSingleRegister(10 * 38, (ushort)timeNow.GetValue(0));
-                    master.WriteSingleRegister(10 * 38 + 1, (ushort)timeNow.GetValue(1));
-                    master.WriteSingleRegister(10 * 38 + 2, (ushort)timeNow.GetValue(2));
-                    master.WriteSingleRegister(10 * 38 + 3, (ushort)timeNow.GetValue(3));
+                    master.WriteSingleRegister(10 * 38, timeNow[0]);
+                    master.WriteSingleRegister(10 * 38 + 1, timeNow[1]);
+                    master.WriteSingleRegister(10 * 38 + 2, timeNow[2]);
+                    master.WriteSingleRegister(10 * 38 + 3, timeNow[3]);
                     master.WriteSingleRegister(10 * 38 + 4, 1);
                     master.WriteSingleRegister(10 * 38 + 6, 1);
                     ProgramGetData.dsZhanDateTime.Tables[Station.ZCID].Rows[0]["TongBuTime"] = JieBaoTime;
@@ -419,9 +419,8 @@ namespace ConsoleGetPLCData.CS
                     // used in AcceptCallback.
                     if (lrc == 0x28)
                     {
-                        DataRow[] drTest0X03Temp = new DataRow[1];
-                        drTest0X03Temp[0] = drDataTemp[0];
-                        DataRow[] drTest0X03 = drTest0X03Temp;
+                        DataRow[] drTest0X03 = new DataRow[1];
+                        drTest0X03[0] = drDataTemp[0];
                         DataRow[] drLast0X03 = TranData.GetDataTran_GPRS(drTest0X03, state.buffer, Station.MeterTYPE);
                         drDataTemp[0].ItemArray = drLast0X03[0].ItemArray;
                     }
@@ -436,10 +435,9 @@ namespace ConsoleGetPLCData.CS
                     // reply is dropped without affecting the other blocks.
                     if (lrc == 0x50)
                     {
-                        DataRow[] drTest0X03Temp = new DataRow[2];
-                        drTest0X03Temp[0] = drDataTemp[1];
-                        drTest0X03Temp[1] = drDataTemp[2];
-                        DataRow[] drTest0X03 = drTest0X03Temp;
+                        DataRow[] drTest0X03 = new DataRow[2];
+                        drTest0X03[0] = drDataTemp[1];
+                        drTest0X03[1] = drDataTemp[2];
                         DataRow[] drLast0X03 = TranData.GetDataTran_GPRS(drTest0X03, state.buffer, Station.MeterTYPE);
                         for (int i = 1; i < 3; i++)
                         { drDataTemp[i].ItemArray = drLast0X03[i - 1].ItemArray; }
@@ -453,11 +451,10 @@ namespace ConsoleGetPLCData.CS
                 {
                     if (lrc == 0x78)
                     {
-                        DataRow[] drTest0X03Temp = new DataRow[3];
-                        drTest0X03Temp[0] = drDataTemp[3];
-                        drTest0X03Temp[1] = drDataTemp[4];
-                        drTest0X03Temp[2] = drDataTemp[5];
-                        DataRow[] drTest0X03 = drTest0X03Temp;
+                        DataRow[] drTest0X03 = new DataRow[3];
+                        drTest0X03[0] = drDataTemp[3];
+                        drTest0X03[1] = drDataTemp[4];
+                        drTest0X03[2] = drDataTemp[5];
                         DataRow[] drLast0X03 = TranData.GetDataTran_GPRS(drTest0X03, state.buffer, Station.MeterTYPE);
                         for (int i = 3; i < 6; i++)
                         { drDataTemp[i].ItemArray = drLast0X03[i - 3].ItemArray; }
@@ -471,12 +468,11 @@ namespace ConsoleGetPLCData.CS
                 {
                     if (lrc == 0xA0)
                     {
-                        DataRow[] drTest0X03Temp = new DataRow[4];
-                        drTest0X03Temp[0] = drDataTemp[6];
-                        drTest0X03Temp[1] = drDataTemp[7];
-                        drTest0X03Temp[2] = drDataTemp[8];
-                        drTest0X03Temp[3] = drDataTemp[9];
-                        DataRow[] drTest0X03 = drTest0X03Temp;
+                        DataRow[] drTest0X03 = new DataRow[4];
+                        drTest0X03[0] = drDataTemp[6];
+                        drTest0X03[1] = drDataTemp[7];
+                        drTest0X03[2] = drDataTemp[8];
+                        drTest0X03[3] = drDataTemp[9];
                         DataRow[] drLast0X03 = TranData.GetDataTran_GPRS(drTest0X03, state.buffer, Station.MeterTYPE);
                         for (int i = 6; i < 10; i++)
                         { drDataTemp[i].ItemArray = drLast0X03[i - 6].ItemArray; }
@@ -490,13 +486,12 @@ namespace ConsoleGetPLCData.CS
                 {
                     if (lrc == 0xC8)
                     {
-                        DataRow[] drTest0X03Temp = new DataRow[5];
-                        drTest0X03Temp[0] = drDataTemp[10];
-                        drTest0X03Temp[1] = drDataTemp[11];
-                        drTest0X03Temp[2] = drDataTemp[12];
-                        drTest0X03Temp[3] = drDataTemp[13];
-                        drTest0X03Temp[4] = drDataTemp[14];
-                        DataRow[] drTest0X03 = drTest0X03Temp;
+                        DataRow[] drTest0X03 = new DataRow[5];
+                        drTest0X03[0] = drDataTemp[10];
+                        drTest0X03[1] = drDataTemp[11];
+                        drTest0X03[2] = drDataTemp[12];
+                        drTest0X03[3] = drDataTemp[13];
+                        drTest0X03[4] = drDataTemp[14];
                         DataRow[] drLast0X03 = TranData.GetDataTran_GPRS(drTest0X03, state.buffer, Station.MeterTYPE);
                         for (int i = 10; i < 15; i++)
                         { drDataTemp[i].ItemArray = drLast0X03[i - 10].ItemArray; }
@@ -510,14 +505,13 @@ namespace ConsoleGetPLCData.CS
                 {
                     if (lrc == 0xf0)
                     {
-                        DataRow[] drTest0X03Temp = new DataRow[6];
-                        drTest0X03Temp[0] = drDataTemp[15];
-                        drTest0X03Temp[1] = drDataTemp[16];
-                        drTest0X03Temp[2] = drDataTemp[17];
-                        drTest0X03Temp[3] = drDataTemp[18];
-                        drTest0X03Temp[4] = drDataTemp[19];
-                        drTest0X03Temp[5] = drDataTemp[20];
-                        DataRow[] drTest0X03 = drTest0X03Temp;
+                        DataRow[] drTest0X03 = new DataRow[6];
+                        drTest0X03[0] = drDataTemp[15];
+                        drTest0X03[1] = drDataTemp[16];
+                        drTest0X03[2] = drDataTemp[17];
+                        drTest0X03[3] = drDataTemp[18];
+                        drTest0X03[4] = drDataTemp[19];
+                        drTest0X03[5] = drDataTemp[20];
                         DataRow[] drLast0X03 = TranData.GetDataTran_GPRS(drTest0X03, state.buffer, Station.MeterTYPE);
                         for (int i = 15; i < 21; i++)
                         { drDataTemp[i].ItemArray = drLast0X03[i - 15].ItemArray; }
@@ -944,13 +938,7 @@ namespace ConsoleGetPLCData.CS
             timeTemp[1] = plc_DateTime[5].ToString("X2") + plc_DateTime[6].ToString("X2");
             timeTemp[2] = plc_DateTime[7].ToString("X2") + plc_DateTime[8].ToString("X2");
             timeTemp[3] = plc_DateTime[9].ToString("X2") + plc_DateTime[10].ToString("X2");
-            string s1 = timeTemp[0];
-            string s2 = timeTemp[1];
-            string s3 = timeTemp[2];
-            string s4 = timeTemp[3];
-            string DateTimeStr;
-            DateTimeStr = s1 + "-" + s2.Substring(0, 2) + "-" + s2.Substring(2, 2) + " " + s3.Substring(0, 2) + ":" + s3.Substring(2, 2) + ":" + s4.Substring(2, 2);
-            return DateTimeStr;
+            return timeTemp[0] + "-" + timeTemp[1].Substring(0, 2) + "-" + timeTemp[1].Substring(2, 2) + " " + timeTemp[2].Substring(0, 2) + ":" + timeTemp[2].Substring(2, 2) + ":" + timeTemp[3].Substring(2, 2);
         }
         #endregion
 
