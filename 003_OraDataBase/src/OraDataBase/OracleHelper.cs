@@ -501,7 +501,7 @@ namespace OraDataBase
             {
                 // The finally block disposes the connection even when Open or Execute throws.
                 // Calling Dispose after Close does no harm.
-                if (connection != null) ((IDisposable)connection).Dispose();
+                if (connection != null) connection.Dispose();
             }
         }
         public static int isExit(string sql)

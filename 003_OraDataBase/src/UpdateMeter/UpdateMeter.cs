@@ -258,7 +258,7 @@ namespace UpdateMeter
                     {
                         // Uses today's date, not the stored 填报日期. The stored value only decides
                         // whether the column is filled at all.
-                        CXC_List.Rows[j]["填报日期1"] = Convert.ToDateTime(DateTime.Now).ToString("yyyyMMdd");
+                        CXC_List.Rows[j]["填报日期1"] = DateTime.Now.ToString("yyyyMMdd");
                     }
                     if (CXC_List.Rows[j]["检定日期"].ToString() != "")
                     {
@@ -645,43 +645,43 @@ namespace UpdateMeter
         protected bool IsEqual(DataRow dr_AfterCode, DataTable ZYYT, string ccbh)
         {
             DataRow[] dr_BeforeCode = ZYYT.Select("F_CCBH='" + SqlText(ccbh) + "' and F_EJDW='EJ0010'");
-            if (!dr_AfterCode["管理单位"].ToString().Equals(dr_BeforeCode[0]["F_SJDW"].ToString())) { { return true; } }
-            if (!dr_AfterCode["设备类别"].ToString().Equals(dr_BeforeCode[0]["F_LB"].ToString())) { { return true; } }
-            if (!dr_AfterCode["应配准确等要求"].ToString().ToString().Equals(dr_BeforeCode[0]["F_ZQDDJYQ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["测量设备名称"].ToString().ToString().Equals(dr_BeforeCode[0]["F_JLQJMC"].ToString())) { { return true; } }
-            if (!dr_AfterCode["规格型号"].ToString().Equals(dr_BeforeCode[0]["F_GGXH"].ToString())) { { return true; } }
-            if (!dr_AfterCode["测量范围"].ToString().Equals(dr_BeforeCode[0]["F_CLFW"].ToString())) { { return true; } }
-            if (!dr_AfterCode["准确度等级"].ToString().Equals(dr_BeforeCode[0]["F_ZQDDJ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["测量介质"].ToString().Equals(dr_BeforeCode[0]["F_CLJZ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["检定周期"].ToString().Equals(dr_BeforeCode[0]["F_JDZQ"].ToString())) { { return true; } }
+            if (!dr_AfterCode["管理单位"].ToString().Equals(dr_BeforeCode[0]["F_SJDW"].ToString())) { return true; }
+            if (!dr_AfterCode["设备类别"].ToString().Equals(dr_BeforeCode[0]["F_LB"].ToString())) { return true; }
+            if (!dr_AfterCode["应配准确等要求"].ToString().Equals(dr_BeforeCode[0]["F_ZQDDJYQ"].ToString())) { return true; }
+            if (!dr_AfterCode["测量设备名称"].ToString().Equals(dr_BeforeCode[0]["F_JLQJMC"].ToString())) { return true; }
+            if (!dr_AfterCode["规格型号"].ToString().Equals(dr_BeforeCode[0]["F_GGXH"].ToString())) { return true; }
+            if (!dr_AfterCode["测量范围"].ToString().Equals(dr_BeforeCode[0]["F_CLFW"].ToString())) { return true; }
+            if (!dr_AfterCode["准确度等级"].ToString().Equals(dr_BeforeCode[0]["F_ZQDDJ"].ToString())) { return true; }
+            if (!dr_AfterCode["测量介质"].ToString().Equals(dr_BeforeCode[0]["F_CLJZ"].ToString())) { return true; }
+            if (!dr_AfterCode["检定周期"].ToString().Equals(dr_BeforeCode[0]["F_JDZQ"].ToString())) { return true; }
             // Compares the converted yyyyMMdd text, including any 150-day shift. An expired row
             // therefore differs from its stored value until the register holds the shifted date.
-            if (!dr_AfterCode["有效日期1"].ToString().Equals(dr_BeforeCode[0]["F_YXRQ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["检定单位"].ToString().Equals(dr_BeforeCode[0]["F_JDDW"].ToString())) { { return true; } }
-            if (!dr_AfterCode["调休情况"].ToString().Equals(dr_BeforeCode[0]["F_TXQK"].ToString())) { { return true; } }
-            if (!dr_AfterCode["证书编号"].ToString().Equals(dr_BeforeCode[0]["F_ZSBH"].ToString())) { { return true; } }
-            if (!dr_AfterCode["状态"].ToString().Equals(dr_BeforeCode[0]["F_ZT"].ToString())) { { return true; } }
-            if (!dr_AfterCode["标准器"].ToString().Equals(dr_BeforeCode[0]["F_BZQ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["安全防护"].ToString().Equals(dr_BeforeCode[0]["F_AQFH"].ToString())) { { return true; } }
-            if (!dr_AfterCode["环境监测"].ToString().Equals(dr_BeforeCode[0]["F_HJJC"].ToString())) { { return true; } }
-            if (!dr_AfterCode["贸易结算"].ToString().Equals(dr_BeforeCode[0]["F_MYJS"].ToString())) { { return true; } }
-            if (!dr_AfterCode["工艺控制"].ToString().Equals(dr_BeforeCode[0]["F_GCKZ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["质量检测"].ToString().Equals(dr_BeforeCode[0]["F_ZLJC"].ToString())) { { return true; } }
-            if (!dr_AfterCode["耗能计量"].ToString().Equals(dr_BeforeCode[0]["F_HNJL"].ToString())) { { return true; } }
-            if (!dr_AfterCode["产能计量"].ToString().Equals(dr_BeforeCode[0]["F_CNJL"].ToString())) { { return true; } }
-            if (!dr_AfterCode["检定类别"].ToString().Equals(dr_BeforeCode[0]["F_JDLB"].ToString())) { { return true; } }
-            if (!dr_AfterCode["管理类别"].ToString().Equals(dr_BeforeCode[0]["F_GLLB"].ToString())) { { return true; } }
-            if (!dr_AfterCode["检定费用"].ToString().Equals(dr_BeforeCode[0]["F_JDFY"].ToString())) { { return true; } }
-            if (!dr_AfterCode["制造厂家"].ToString().Equals(dr_BeforeCode[0]["F_SCCJ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["检定日期1"].ToString().Equals(dr_BeforeCode[0]["F_JDRQ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["集输站场"].ToString().Equals(dr_BeforeCode[0]["F_JCZD"].ToString())) { { return true; } }
-            if (!dr_AfterCode["使用存放地点"].ToString().Equals(dr_BeforeCode[0]["F_AZD"].ToString())) { { return true; } }
-            if (!dr_AfterCode["测量参数"].ToString().Equals(dr_BeforeCode[0]["F_CSMC"].ToString())) { { return true; } }
-            if (!dr_AfterCode["变化范围"].ToString().Equals(dr_BeforeCode[0]["F_BHFW"].ToString())) { { return true; } }
-            if (!dr_AfterCode["启用日期1"].ToString().Equals(dr_BeforeCode[0]["F_QYRQ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["检定结果"].ToString().Equals(dr_BeforeCode[0]["F_JDJG"].ToString())) { { return true; } }
-            if (!dr_AfterCode["具体耗能"].ToString().Equals(dr_BeforeCode[0]["F_HNJLXQ"].ToString())) { { return true; } }
-            if (!dr_AfterCode["确认日期1"].ToString().Equals(dr_BeforeCode[0]["F_QRRQ"].ToString())) { { return true; } }
+            if (!dr_AfterCode["有效日期1"].ToString().Equals(dr_BeforeCode[0]["F_YXRQ"].ToString())) { return true; }
+            if (!dr_AfterCode["检定单位"].ToString().Equals(dr_BeforeCode[0]["F_JDDW"].ToString())) { return true; }
+            if (!dr_AfterCode["调休情况"].ToString().Equals(dr_BeforeCode[0]["F_TXQK"].ToString())) { return true; }
+            if (!dr_AfterCode["证书编号"].ToString().Equals(dr_BeforeCode[0]["F_ZSBH"].ToString())) { return true; }
+            if (!dr_AfterCode["状态"].ToString().Equals(dr_BeforeCode[0]["F_ZT"].ToString())) { return true; }
+            if (!dr_AfterCode["标准器"].ToString().Equals(dr_BeforeCode[0]["F_BZQ"].ToString())) { return true; }
+            if (!dr_AfterCode["安全防护"].ToString().Equals(dr_BeforeCode[0]["F_AQFH"].ToString())) { return true; }
+            if (!dr_AfterCode["环境监测"].ToString().Equals(dr_BeforeCode[0]["F_HJJC"].ToString())) { return true; }
+            if (!dr_AfterCode["贸易结算"].ToString().Equals(dr_BeforeCode[0]["F_MYJS"].ToString())) { return true; }
+            if (!dr_AfterCode["工艺控制"].ToString().Equals(dr_BeforeCode[0]["F_GCKZ"].ToString())) { return true; }
+            if (!dr_AfterCode["质量检测"].ToString().Equals(dr_BeforeCode[0]["F_ZLJC"].ToString())) { return true; }
+            if (!dr_AfterCode["耗能计量"].ToString().Equals(dr_BeforeCode[0]["F_HNJL"].ToString())) { return true; }
+            if (!dr_AfterCode["产能计量"].ToString().Equals(dr_BeforeCode[0]["F_CNJL"].ToString())) { return true; }
+            if (!dr_AfterCode["检定类别"].ToString().Equals(dr_BeforeCode[0]["F_JDLB"].ToString())) { return true; }
+            if (!dr_AfterCode["管理类别"].ToString().Equals(dr_BeforeCode[0]["F_GLLB"].ToString())) { return true; }
+            if (!dr_AfterCode["检定费用"].ToString().Equals(dr_BeforeCode[0]["F_JDFY"].ToString())) { return true; }
+            if (!dr_AfterCode["制造厂家"].ToString().Equals(dr_BeforeCode[0]["F_SCCJ"].ToString())) { return true; }
+            if (!dr_AfterCode["检定日期1"].ToString().Equals(dr_BeforeCode[0]["F_JDRQ"].ToString())) { return true; }
+            if (!dr_AfterCode["集输站场"].ToString().Equals(dr_BeforeCode[0]["F_JCZD"].ToString())) { return true; }
+            if (!dr_AfterCode["使用存放地点"].ToString().Equals(dr_BeforeCode[0]["F_AZD"].ToString())) { return true; }
+            if (!dr_AfterCode["测量参数"].ToString().Equals(dr_BeforeCode[0]["F_CSMC"].ToString())) { return true; }
+            if (!dr_AfterCode["变化范围"].ToString().Equals(dr_BeforeCode[0]["F_BHFW"].ToString())) { return true; }
+            if (!dr_AfterCode["启用日期1"].ToString().Equals(dr_BeforeCode[0]["F_QYRQ"].ToString())) { return true; }
+            if (!dr_AfterCode["检定结果"].ToString().Equals(dr_BeforeCode[0]["F_JDJG"].ToString())) { return true; }
+            if (!dr_AfterCode["具体耗能"].ToString().Equals(dr_BeforeCode[0]["F_HNJLXQ"].ToString())) { return true; }
+            if (!dr_AfterCode["确认日期1"].ToString().Equals(dr_BeforeCode[0]["F_QRRQ"].ToString())) { return true; }
             return false;
         }
         /// <summary>
