@@ -284,7 +284,6 @@ namespace ConsoleGetPLCData
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
                 int revDataLength = state.buffer[2];//获取数据长度
 
@@ -332,7 +331,6 @@ namespace ConsoleGetPLCData
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的威尔父数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
@@ -437,7 +435,6 @@ namespace ConsoleGetPLCData
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
@@ -524,7 +521,6 @@ namespace ConsoleGetPLCData
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度
@@ -609,7 +605,6 @@ namespace ConsoleGetPLCData
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int readByteCount = state.EndReceive(ar);//在EndReceive方法结束之后，将readByteCount所指向的PLC数据放到byte数组当中
 
                 int revDataLength = state.buffer[2];//获取数据长度

@@ -717,7 +717,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket client = state.workSocket;
                 int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
 
@@ -955,7 +954,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket client = state.workSocket;
 
                 int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
@@ -1041,7 +1039,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket client = state.workSocket;
 
                 int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
@@ -1126,7 +1123,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket client = state.workSocket;
 
                 int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];
@@ -1220,7 +1216,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket client = state.workSocket;
 
                 int bytesRead = state.EndReceive(ar);
                 int ReadLength = state.buffer[2];

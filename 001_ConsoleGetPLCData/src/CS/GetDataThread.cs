@@ -391,7 +391,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int bytesRead = state.EndReceive(ar);
                 // Nothing read: the unit closed the connection, which the polling loop then closes.
                 if (bytesRead == 0)
@@ -654,7 +653,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
@@ -743,7 +741,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
@@ -817,7 +814,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
@@ -906,7 +902,6 @@ namespace ConsoleGetPLCData.CS
             try
             {
                 StateObject state = (StateObject)ar.AsyncState;
-                Socket handler = state.workSocket;
                 int bytesRead = state.EndReceive(ar);
                 int lrc = state.buffer[2];
                 int Index0X03 = state.buffer[0] - 1;//找到jld_id
