@@ -63,7 +63,7 @@ namespace ConsoleGetPLCData.Tests
             return process;
         }
 
-        /// <summary>Ends G5's DTU, as when the unit drops its link, and starts it again; returns the output lines so far.</summary>
+        /// <summary>Ends G5's DTU, as when the unit drops its link, and starts it again; returns how many output lines were seen before the restart.</summary>
         public int RestartG5Dtu()
         {
             g5Dtu.Kill();

@@ -563,27 +563,20 @@ namespace OraDataBase
         public static void SaveDataTable(string sql, DataTable _TempTable)
         {
             OracleCommand cmd = null;
-            try
+            using (OracleConnection conn = new OracleConnection(condb))
             {
-                using (OracleConnection conn = new OracleConnection(condb))
-                {
-                    cmd = new OracleCommand(sql, conn);
+                cmd = new OracleCommand(sql, conn);
 
-                    // The adapter's select text is what the command builder reads to generate the
-                    // insert, update and delete statements. The query must name one table and
-                    // return its primary key, or Update cannot build commands for changed rows.
-                    OracleDataAdapter adapter = new OracleDataAdapter(cmd);
-                    OracleCommandBuilder builder = new OracleCommandBuilder(adapter);
+                // The adapter's select text is what the command builder reads to generate the
+                // insert, update and delete statements. The query must name one table and
+                // return its primary key, or Update cannot build commands for changed rows.
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                OracleCommandBuilder builder = new OracleCommandBuilder(adapter);
 
-                    // Update writes only rows whose RowState is Added, Modified or Deleted, and it
-                    // accepts their changes on success. A failed save throws to the caller.
-                    adapter.Update(_TempTable);
-                   
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                // Update writes only rows whose RowState is Added, Modified or Deleted, and it
+                // accepts their changes on success. A failed save throws to the caller.
+                adapter.Update(_TempTable);
+               
             }
         }
       
